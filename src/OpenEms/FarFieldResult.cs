@@ -3,8 +3,6 @@ using System.Numerics;
 
 namespace AntennaCore.OpenEms;
 
-public enum PatternPlane { XY, XZ, YZ }
-
 /// <summary>Principal-plane cut: angle rising from the positive axis, negative side reversed.</summary>
 public sealed record PatternCut(
     PatternPlane Plane,

@@ -32,7 +32,7 @@ public static class OpenEmsModelWriter
         // Volumes: metal ones at priority 10, dielectric ones at priority 0
         foreach (var volume in model.Volumes)
         {
-            bool isMetal = volume.Material == MaterialKind.Pec;
+            bool isMetal = volume.Material == VolumeMaterial.Metal;
             // Conductivity from loss tangent, kappa = omega * eps0 * epsR * tanD; for example 2
             // GHz, epsR 4.4 and tanD 0.02 give about 0.0098 S/m.
             double kappa = omega * 8.8541878128e-12 * volume.EpsilonR * volume.LossTangent;
@@ -315,7 +315,7 @@ public static class OpenEmsModelWriter
         double[] a, b;
         int dir;
         // Magnetic feeds use only Start's x and y and run vertically from Z1 to Z2.
-        if (f.Mode == FeedMode.Magnetic)
+        if (f.Mode == FeedMode.Vertical)
         {
             a = new[] { f.Start.X, f.Start.Y, f.Z1 };
             b = new[] { f.Start.X, f.Start.Y, f.Z2 };
@@ -373,7 +373,7 @@ public static class OpenEmsModelWriter
     {
         // Any boundary other than Mur is written as an 8-cell PML; "2" is passed through as the
         // Mur code.
-        string kind = b == BoundaryType.Mur ? "2" : "PML_8";
+        string kind = b == BoundaryType.MUR ? "2" : "PML_8";
         return new XElement("BoundaryCond", new XAttribute("xmin", kind), new XAttribute("xmax", kind), new XAttribute("ymin", kind), new XAttribute("ymax", kind), new XAttribute("zmin", kind), new XAttribute("zmax", kind));
     }
 

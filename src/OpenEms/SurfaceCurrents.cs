@@ -126,7 +126,7 @@ public static class SurfaceCurrents
             {
                 var v = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
                 // The transform result is doubled to turn it into an amplitude.
-                gain = (PortResults.Dft(v.Time, v.Values, [frequency])[0] * 2).Magnitude;
+                gain = (PortResults.Dft(v.T, v.V, [frequency])[0] * 2).Magnitude;
                 // A zero amplitude would divide every current by zero.
                 if (gain <= 0) throw new InvalidDataException("no voltage at the feed at this frequency");
             }
