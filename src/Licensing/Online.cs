@@ -38,4 +38,31 @@ public static class Online {
   /// caller.
   /// </summary>
   private static readonly HttpClient Client = new() { Timeout = System.TimeSpan.FromSeconds(3) };
+
+  /// <summary>
+  /// The server that is asked: <see cref="Url"/>, unless LWRFSTUDIO_LICENSE_URL names another.
+  /// </summary>
+  public static string ServerUrl => System.Environment.GetEnvironmentVariable("LWRFSTUDIO_LICENSE_URL") is { Length: > 0 } url ? url : Url;
+
+  private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+  /// <summary>
+  /// Tells the server what happened on this PC and reads its answer; <c>null</c> when the server
+  /// does not answer, or answers with something that cannot be read.
+  /// </summary>
+  public static OnlineAnswer? Send(string pcId, string what, bool licensed, string detail) {
+    try {
+      var body = JsonSerializer.Serialize(new { pcId, @event = what, licensed, detail, version = Version }, Json);
+      using var request = new HttpRequestMessage(HttpMethod.Post, ServerUrl) {
+        Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json")
+      };
+      using var response = Client.Send(request);
+      if (!response.IsSuccessStatusCode) return null;
+      using var stream = response.Content.ReadAsStream();
+      return JsonSerializer.Deserialize<OnlineAnswer>(stream, Json);
+    }
+    catch (System.Exception ex) when (ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException or JsonException or System.IO.IOException or System.NotSupportedException) {
+      return null;
+    }
+  }
 }
