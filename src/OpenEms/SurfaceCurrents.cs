@@ -162,9 +162,6 @@ public static class SurfaceCurrents
         return new SurfaceCurrentResult { FrequencyHz = frequency, Layers = layers };
     }
 
-    private struct Complex32 { public float real; public float imag; }
-    private struct Complex64 { public double real; public double imag; }
-
     // A dump file with the right name can still be unusable: the solver may have been stopped before
     // it finished, and a truncated file must not reach the results panel as a raw stack trace.
     private static (double Frequency, double[] X, double[] Y, Complex[] Ex, Complex[] Ey) ReadPlaneChecked(string path)
@@ -180,37 +177,36 @@ public static class SurfaceCurrents
     {
         using var file = H5File.OpenRead(path);
 
-        // openEMS writes the mesh in metres.
+        // openEMS writes the mesh in metres, in single precision.
         static double[] Axis(IH5Group f, string name) =>
-            f.Dataset($"/Mesh/{name}").Read<double[]>().Select(v => Math.Round(v * 1000, 9)).ToArray();
+            f.Dataset($"/Mesh/{name}").Read<float[]>().Select(v => Math.Round(v * 1000.0, 6)).ToArray();
 
         var x = Axis(file, "x");
         var y = Axis(file, "y");
 
-        var fd = file.Dataset("/FieldData/FD/f0");
-        double f = fd.Attribute("frequency").Read<double[]>()[0];
+        double f = file.Group("/FieldData/FD").Attribute("frequency").Read<double[]>()[0];
+        var fd = file.Dataset("/FieldData/FD/f0_real");
         ulong[] dim = fd.Space.Dimensions;
-        // The expected layout is 3 components, then x, then y, then the sets.
-        if (dim.Length != 4 || (int)dim[0] != 3 || (int)dim[1] != x.Length || (int)dim[2] != y.Length)
+        // The expected layout is 3 components, then z (one plane), then y, then x.
+        if (dim.Length != 4 || (int)dim[0] != 3 || (int)dim[1] != 1 || (int)dim[2] != y.Length || (int)dim[3] != x.Length)
             throw new InvalidDataException("unexpected field layout in " + Path.GetFileName(path));
 
-        int sets = (int)dim[3];
-        // An element of 16 bytes is a pair of doubles; any other size is read as a pair of floats.
-        Complex[] raw = fd.Type.Size == 16
-            ? fd.Read<Complex64[]>().Select(c => new Complex(c.real, c.imag)).ToArray()
-            : fd.Read<Complex32[]>().Select(c => new Complex(c.real, c.imag)).ToArray();
+        // The real and imaginary parts are two single-precision datasets of the same layout.
+        float[] re = fd.Read<float[]>();
+        float[] im = file.Dataset("/FieldData/FD/f0_imag").Read<float[]>();
 
-        // The components follow one another, each a whole plane long. Take the first set of the x
-        // component, and of the y component, at each node in turn.
+        // The components follow one another, each a whole plane long, with x varying fastest in
+        // the file. Take the x and the y component at each node, into x-major order.
         int count = x.Length * y.Length;
         var ex = new Complex[count];
         var ey = new Complex[count];
         for (int i = 0; i < count; i++)
         {
-            // Set 0 of component 0 at this node; the sets sit next to each other for each node.
-            ex[i] = raw[i * sets];
+            // Node i is (i / y.Length, i % y.Length); in the file that node sits at y * Nx + x.
+            int k = i % y.Length * x.Length + i / y.Length;
+            ex[i] = new Complex(re[k], im[k]);
             // Component 1 starts one whole plane, count nodes, after component 0.
-            ey[i] = raw[(count + i) * sets];
+            ey[i] = new Complex(re[count + k], im[count + k]);
         }
         return (f, x, y, ex, ey);
     }

@@ -5,9 +5,11 @@ using Xunit;
 
 namespace AntennaCore.Tests;
 
+[Collection("Sequential")]
 public class LicensingTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory().FullName;
+    private readonly string? _realHome = Environment.GetEnvironmentVariable("HOME");
 
     public LicensingTests()
     {
@@ -22,7 +24,11 @@ public class LicensingTests : IDisposable
             typeof(Edition).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
     }
 
-    public void Dispose() => Directory.Delete(_home, true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("HOME", _realHome);
+        Directory.Delete(_home, true);
+    }
 
     [Fact]
     public void FreshPcRunsTheTrialAndAnUnansweredCheckChangesNothing()
