@@ -109,4 +109,29 @@ public class SimulationTests
         var ex = await Assert.ThrowsAsync<FileNotFoundException>(() => missing.RunAsync(GeometryBuilder.Build(project).Model, project.Simulation, WorkDir()));
         Assert.Contains("openEMS executable not found: /nonexistent/openEMS", ex.Message);
     }
+
+    [Fact]
+    public async Task TunerMovesTheDipoleLengthTowardsTheTarget()
+    {
+        var project = Models.Dipole();
+        var samples = new List<AntennaCore.Tuning.TuneSample>();
+        var evaluator = AntennaCore.Tuning.ProjectTuning.Evaluator(project, OpenEms, WorkDir(), _ => { }, useGpu: false);
+        var settings = new AntennaCore.Tuning.TuneSettings
+        {
+            LengthParameter = "L", LengthMin = 40, LengthMax = 70, TargetHz = 2.45e9, Tolerance = 20e6, MaxRuns = 3
+        };
+        var (lo, hi) = AntennaCore.Tuning.ProjectTuning.Bounds(project, "L", 0.2);
+
+        var outcome = await new AntennaCore.Tuning.AntennaTuner(settings, evaluator).RunAsync(
+            new Dictionary<string, double> { ["L"] = AntennaCore.Tuning.ProjectTuning.ConstantValue(project, "L")!.Value },
+            new Progress<AntennaCore.Tuning.TuneSample>(s => { lock (samples) samples.Add(s); }));
+
+        Assert.Equal((40.0, 60.0), (lo, hi));
+        Assert.InRange(outcome.Samples.Count, 2, 3);
+        Assert.True(outcome.Samples[1].Values["L"] > 50);
+        Assert.True(Math.Abs(outcome.Best!.Offset(2.45e9)) < Math.Abs(outcome.Samples[0].Offset(2.45e9)));
+        await Task.Delay(100);
+        lock (samples) Assert.Equal(outcome.Samples.Count, samples.Count);
+        Assert.Equal("50", project.Parameters[0].Expression);
+    }
 }
