@@ -56,7 +56,7 @@ public static class MatlabPcbImporter
                     switch (member)
                     {
                         case "BoardShape": boardShapeRef = rhs; break;
-                        case "Layers": layerRefs = SplitList(StripOuter(rhs)).Where(s => s.Length > 0).ToList(); break;
+                        case "Layers": layerRefs = SplitList(StripOuter(rhs)).Select(s => s.Trim()).Where(s => s.Length > 0).ToList(); break;
                         case "FeedLocations": feedsExpr = rhs; break;
                         case "ViaLocations": viasExpr = rhs; break;
                         case "BoardThickness": boardThicknessExpr = rhs; break;
