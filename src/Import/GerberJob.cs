@@ -89,14 +89,14 @@ internal sealed class GerberJob
     readonly Dictionary<string, string> _functions = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// For each pair of adjacent copper layers in the stack, the dielectric between them: the summed thickness <c>H</c>,
-    /// the series-combined permittivity <c>Er</c> (sum of h over sum of h/er), and the loss tangent <c>Df</c> weighted by h/er,
+    /// For each pair of adjacent copper layers in the stack, the dielectric between them: the summed thickness,
+    /// the series-combined permittivity (sum of h over sum of h/er), and the loss tangent weighted by h/er,
     /// which is null unless every layer in the gap gives one. A layer without a positive permittivity counts as 4.4.
     /// The flag is true when every layer in the gap gives its own positive permittivity.
     /// Returns null when the stack does not hold exactly <paramref name="copperCount"/> copper layers, when there are fewer than two,
     /// or when a gap holds no dielectric of positive thickness.
     /// </summary>
-    public List<(double H, double Er, double? Df, bool EapDefaulted)>? Dielectrics(int copperCount)
+    public List<(double thickness, double epsilonR, double? lossTangent, bool known)>? Dielectrics(int copperCount)
     {
         // Indices of the copper layers in the stack, top to bottom.
         var between = Stack.Select((l, i) => (l, i)).Where(x => x.l.Type.Equals("Copper", StringComparison.OrdinalIgnoreCase)).Select(x => x.i).ToList();
@@ -107,7 +107,7 @@ internal sealed class GerberJob
             return null;
         }
 
-        var result = new List<(double H, double Er, double? Df, bool EapDefaulted)>();
+        var result = new List<(double thickness, double epsilonR, double? lossTangent, bool known)>();
         for (var i = 0; i + 1 < between.Count; i++)
         {
             // Only layers typed Dielectric with positive thickness count toward a gap. Any other
