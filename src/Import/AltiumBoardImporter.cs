@@ -86,7 +86,7 @@ public static class AltiumBoardImporter
         foreach (var t in doc.Tracks.OfType<PcbTrack>())
         {
             if (t.IsKeepout) continue;
-            Clipper2Lib.PathsD copper = PcbGeometry.Stroke([P(t.Start), P(t.End)], Mm(t.Width), round: true);
+            Clipper2Lib.PathsD copper = PcbGeometry.Stroke([P(t.Start), P(t.End)], Mm(t.Width), roundEnds: true);
             foreach (var layer in Layers(t.Layer)) items.Add(new CopperItem { Layer = layer, Net = NetName(t.NetIndex), Paths = copper });
             if (!Layers(t.Layer).Any() && IsCopperLayer(t.Layer)) skipped++;
         }
@@ -94,7 +94,7 @@ public static class AltiumBoardImporter
         {
             if (a.IsKeepout) continue;
             var pts = ArcPoints(P(a.Center), Mm(a.Radius), a.StartAngle, a.EndAngle);
-            var copper = PcbGeometry.Stroke(pts, Mm(a.Width), round: true);
+            var copper = PcbGeometry.Stroke(pts, Mm(a.Width), roundEnds: true);
             foreach (var layer in Layers(a.Layer)) items.Add(new CopperItem { Layer = layer, Net = NetName(a.NetIndex), Paths = copper });
         }
         foreach (var f in doc.Fills.OfType<PcbFill>())
@@ -406,7 +406,7 @@ public static class AltiumBoardImporter
         if (w <= 0 || h <= 0) return [];
         var local = shape switch
         {
-            PadShape.Rectangle => PcbGeometry.Rect(0, 0, w, h, 0),
+            PadShape.Rectangular => PcbGeometry.Rect(0, 0, w, h, 0),
             PadShape.Octagonal => Octagon(w, h),
             PadShape.RoundedRectangle => RoundedRect(w, h, Math.Clamp(cornerPercent, 0, 100) / 100.0 * Math.Min(w, h) / 2),
             _ => RoundedRect(w, h, Math.Min(w, h) / 2),         // round and all other shapes
