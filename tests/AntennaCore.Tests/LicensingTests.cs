@@ -9,14 +9,11 @@ namespace AntennaCore.Tests;
 public class LicensingTests : IDisposable
 {
     private readonly string _home = Directory.CreateTempSubdirectory().FullName;
-    private readonly string? _realHome = Environment.GetEnvironmentVariable("HOME");
 
     public LicensingTests()
     {
         // A fresh profile for every test: Edition keeps its state per process, so it is read anew.
-        Environment.SetEnvironmentVariable("HOME", _home);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        Profile.Use(_home);
         Environment.SetEnvironmentVariable("LWRFSTUDIO_LICENSE_URL", "http://127.0.0.1:9/");
         foreach (var name in new[] { "_loaded", "_checkedOnline" })
             typeof(Edition).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, false);
@@ -24,11 +21,7 @@ public class LicensingTests : IDisposable
             typeof(Edition).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("HOME", _realHome);
-        Directory.Delete(_home, true);
-    }
+    public void Dispose() => Directory.Delete(_home, true);
 
     [Fact]
     public void FreshPcRunsTheTrialAndAnUnansweredCheckChangesNothing()
@@ -36,6 +29,8 @@ public class LicensingTests : IDisposable
         Assert.Equal("Trial", Edition.Name);
         Assert.StartsWith("30-day trial: 30 days left", Edition.Describe());
         Assert.True(Edition.GpuAllowed);
+        // Debian's openEMS offers no GPU engine, so even an allowed GPU run takes the CPU.
+        Assert.Equal((false, "this openEMS has no GPU engine"), AntennaCore.OpenEms.GpuEngine.Choose("/usr/bin/openEMS", true));
 
         Edition.CheckOnline();
 
@@ -55,6 +50,7 @@ public class LicensingTests : IDisposable
 
         Assert.False(Edition.IsFull);
         Assert.False(Edition.GpuAllowed);
+        Assert.Equal((false, "this licence does not include the GPU engine"), AntennaCore.OpenEms.GpuEngine.Choose("/usr/bin/openEMS", true));
         Assert.Equal("No licence: the trial ended (the trial of this PC ended on the server)", Edition.Describe());
     }
 

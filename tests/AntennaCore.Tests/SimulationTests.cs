@@ -97,11 +97,8 @@ public class SimulationTests
     private static string State(int pid) => File.ReadAllText($"/proc/{pid}/stat").Split(") ")[1][..1];
 
     [Fact]
-    public async Task EngineChoiceAndMissingExecutable()
+    public async Task UnrequestedGpuAndMissingExecutable()
     {
-        var (gpu, note) = GpuEngine.Choose(OpenEms, true);
-        Assert.False(gpu);
-        Assert.False(string.IsNullOrEmpty(note));
         Assert.Equal((false, "GPU not requested"), GpuEngine.Choose(OpenEms, false));
 
         var project = Models.Dipole();
