@@ -97,6 +97,21 @@ public class LicensingTests : IDisposable
         Assert.Equal(25, running.DaysLeft);
     }
 
+    [Fact]
+    public void MachineIdComesFromThisPcAndReadsBackTyped()
+    {
+        var id = MachineId.Current();
+        Assert.Equal(MachineId.FromSeed(File.ReadAllText("/etc/machine-id").Trim().ToUpperInvariant()), id);
+        Assert.Matches("^[0-9A-Z]{4}(-[0-9A-Z]{4}){3}$", id);
+
+        Assert.True(MachineId.TryNormalize(" " + id.ToLowerInvariant().Replace("-", " ") + " ", out var typed));
+        Assert.Equal(id, typed);
+        Assert.True(MachineId.TryNormalize("OIL0-1111-2222-3333", out var confused));
+        Assert.Equal("0110-1111-2222-3333", confused);
+        Assert.False(MachineId.TryNormalize("ABCD-1234", out _));
+        Assert.False(MachineId.TryNormalize("ABCD-1234-5678-9UUU", out _));
+    }
+
     private static LicenseInfo Licence(string machineId, DateOnly? expires) => new()
     {
         Name = "Ada", Email = "ada@example.org", MachineId = machineId, Issued = new DateOnly(2026, 1, 1), Expires = expires

@@ -40,6 +40,27 @@ public class ResultsTests
     }
 
     [Fact]
+    public void SavedSweepReadsBackAsAReference()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var port = new PortResults { FrequencyHz = [2.3e9, 2.4e9, 2.5e9, 2.6e9], Zin = [new(20, -30), new(45, -5), new(50, 2), new(70, 40)], Z0 = 50 };
+        port.SaveTouchstone(Path.Combine(dir, "run.s1p"));
+        port.SaveCsv(Path.Combine(dir, "run.csv"));
+
+        var s1p = ReferenceTrace.Load(Path.Combine(dir, "run.s1p"));
+        var csv = ReferenceTrace.Load(Path.Combine(dir, "run.csv"));
+        Directory.Delete(dir, true);
+
+        Assert.Equal(port.FrequencyHz, s1p.FrequencyHz);
+        Assert.Equal(port.S11, s1p.S11!);
+        Assert.Equal(port.FrequencyHz, csv.FrequencyHz);
+        Assert.Equal(port.S11dB, csv.S11dB);
+        var (f0, minDb, f1, f2) = port.Resonance();
+        Assert.Equal((2.5e9, 2.4e9, 2.5e9), (f0, f1!.Value, f2!.Value));
+        Assert.True(minDb < -30);
+    }
+
+    [Fact]
     public void ReferenceTraceReadsTouchstoneAndCsv()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
