@@ -239,8 +239,8 @@ namespace AntennaCore.Geometry
                 if (ly.Kind == StackKind.Metal)
                 {
                     // Metal layers have zero thickness: ZBottom equals ZTop equals the current z.
-                    // MetalIndex counts down, so the topmost metal layer gets the highest index
-                    // and the bottom one gets 0.
+                    // MetalIndex counts down from the bottom, so the bottom metal layer gets the
+                    // highest index and the topmost one gets 0.
                     list.Add(new EvaluatedLayer { Name = ly.Name, Kind = StackKind.Metal, ZBottom = z, ZTop = z, MetalIndex = --index });
                     continue;
                 }
