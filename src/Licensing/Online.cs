@@ -42,7 +42,7 @@ public static class Online {
   /// <summary>
   /// The server that is asked: <see cref="Url"/>, unless LWRFSTUDIO_LICENSE_URL names another.
   /// </summary>
-  public static string ServerUrl => System.Environment.GetEnvironmentVariable("LWRFSTUDIO_LICENSE_URL") is { Length: > 0 } url ? url : Url;
+  private static string ServerUrl => System.Environment.GetEnvironmentVariable("LWRFSTUDIO_LICENSE_URL") is { Length: > 0 } url ? url : Url;
 
   private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 

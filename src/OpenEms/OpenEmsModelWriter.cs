@@ -314,7 +314,7 @@ public static class OpenEmsModelWriter
     {
         double[] a, b;
         int dir;
-        // Magnetic feeds use only Start's x and y and run vertically from Z1 to Z2.
+        // Vertical feeds use only Start's x and y and run from Z1 to Z2.
         if (f.Mode == FeedMode.Vertical)
         {
             a = new[] { f.Start.X, f.Start.Y, f.Z1 };
