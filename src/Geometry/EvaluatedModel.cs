@@ -137,15 +137,15 @@ namespace AntennaCore.Geometry
         public Bounds? MetalBounds() => Of(Shapes.Where(s => s.Layer != "Board").SelectMany(s => s.Polygon));
 
         /// <summary>Extent of every shape, feed and via, or null for an empty model.</summary>
-        public Bounds? AllBounds() => Of(Shapes.SelectMany(s => s.Polygon)
-            .Concat(Feeds.SelectMany(f => new[] { f.Start, f.Stop }))
-            .Concat(Vias.Select(v => v.Position)));
+        public Bounds? AllBounds() => Of(AllPoints());
 
         /// <summary>Extent of everything the solver sees: <see cref="AllBounds"/> and the volumes.</summary>
-        public Bounds? SimulationBounds() => Of(Shapes.SelectMany(s => s.Polygon)
-            .Concat(Feeds.SelectMany(f => new[] { f.Start, f.Stop }))
-            .Concat(Vias.Select(v => v.Position))
+        public Bounds? SimulationBounds() => Of(AllPoints()
             .Concat(Volumes.SelectMany(v => v.Boxes).SelectMany(b => new[] { new Point2(b.MinX, b.MinY), new Point2(b.MaxX, b.MaxY) })));
+
+        private IEnumerable<Point2> AllPoints() => Shapes.SelectMany(s => s.Polygon)
+            .Concat(Feeds.SelectMany(f => new[] { f.Start, f.Stop }))
+            .Concat(Vias.Select(v => v.Position));
 
         /// <summary>Lowest and highest z of the stack and the volumes.</summary>
         public (double Min, double Max) ZRange()

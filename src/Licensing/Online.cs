@@ -61,7 +61,7 @@ public static class Online {
       using var stream = response.Content.ReadAsStream();
       return JsonSerializer.Deserialize<OnlineAnswer>(stream, Json);
     }
-    catch (System.Exception ex) when (ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException or JsonException or System.IO.IOException or System.NotSupportedException) {
+    catch (System.Exception ex) when (ex is HttpRequestException or System.Threading.Tasks.TaskCanceledException or JsonException) {
       return null;
     }
   }

@@ -15,8 +15,8 @@ public static class Nf2ff
     /// <summary>The faces of the near-field box, low then high face of x, y and z.</summary>
     public static readonly string[] Faces = ["xmin", "xmax", "ymin", "ymax", "zmin", "zmax"];
 
-    public const string InputFile = "nf2ff.xml";
-    public const string OutputFile = "nf2ff.h5";
+    private const string InputFile = "nf2ff.xml";
+    private const string OutputFile = "nf2ff.h5";
 
     private static string Dump(string simDir, string field, string face) => Path.Combine(simDir, $"nf2ff_{field}_{face}.h5");
 

@@ -9,7 +9,7 @@ namespace OriginalCircuit.Eda.Primitives;
 [JsonConverter(typeof(CoordJsonConverter))]
 public readonly record struct Coord(int Raw)
 {
-    public const double RawPerMm = 10000 / 0.0254;
+    private const double RawPerMm = 10000 / 0.0254;
 
     public static Coord FromRaw(int raw) => new(raw);
 
