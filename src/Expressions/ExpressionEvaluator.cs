@@ -221,9 +221,9 @@ public static class ExpressionEvaluator {
                     // on an empty array.
                     if (args.Count == 0) throw new ExpressionException($"{name}() needs arguments");
                     // The argument count is not checked against each function: extra arguments are
-                    // ignored, and atan2 or mod called with one argument throws
-                    // IndexOutOfRangeException instead of ExpressionException.
-                    return func(args.ToArray());
+                    // ignored, and atan2 or mod called with one argument is reported as too few.
+                    try { return func(args.ToArray()); }
+                    catch (IndexOutOfRangeException) { throw new ExpressionException($"{name}() needs more arguments"); }
                 }
 
                 // Constants shadow variables of the same name, so a parameter called "pi" is never

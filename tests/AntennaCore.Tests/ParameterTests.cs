@@ -1,4 +1,5 @@
 using AntennaCore.Expressions;
+using AntennaCore.Geometry;
 using AntennaCore.Model;
 using Xunit;
 
@@ -22,6 +23,15 @@ public class ParameterTests
         Assert.Equal(-4, ExpressionEvaluator.Evaluate("-2^2", _ => 0));
         Assert.Contains("Circular", errors["A"]);
         Assert.Throws<ExpressionException>(() => scope.Eval("nosuch + 1"));
+    }
+
+    [Fact]
+    public void FunctionWithTooFewArgumentsIsAnErrorEntry()
+    {
+        var project = new AntennaProject();
+        project.Parameters.Add(new Parameter { Name = "N", Expression = "mod(16)" });
+
+        Assert.Contains(GeometryBuilder.Build(project).Errors, e => e.Contains("mod"));
     }
 
     [Fact]
