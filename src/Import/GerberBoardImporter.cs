@@ -23,9 +23,9 @@ public static class GerberBoardImporter
     /// <summary>A folder full of Gerbers, a single file, or a drawings zip.</summary>
     public static ImportResult ImportFile(string path)
     {
-        // A zip is opened as it is; any other path imports every file in its folder, so choosing
-        // one Gerber brings in its neighbours too.
-        var dir = Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase)
+        // A zip or a folder is opened as it is; any other path imports every file in its folder, so
+        // choosing one Gerber brings in its neighbours too.
+        var dir = Directory.Exists(path) || Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase)
             ? path : Path.GetDirectoryName(Path.GetFullPath(path))!;
         return Import(GerberSet.Load([dir]), SuggestedName([dir]));
     }
@@ -164,7 +164,7 @@ public static class GerberBoardImporter
             var bites = new List<PointD>();
             foreach (var f in set.Files.Where(f => f.Role == GerberRole.Outline))
             {
-                var image = GerberReader.Read(f.Text);
+                var image = GerberReader.Read(f.Text, false);
                 for (int i = 0; i < image.Lines.Count; i++)
                 {
                     var l = image.Lines[i];
@@ -208,7 +208,7 @@ public static class GerberBoardImporter
             var lines = new List<List<PointD>>();
             foreach (var f in set.Files.Where(f => f.Role == GerberRole.Outline))
             {
-                var image = GerberReader.Read(f.Text);
+                var image = GerberReader.Read(f.Text, false);
                 lines.AddRange(image.Lines);
                 warnings.AddRange(image.Warnings.Select(w => f.Name + ": " + w));
             }

@@ -17,7 +17,7 @@ public class GerberImportTests
         Assert.Equal(("1.2", "4.3", "0.015"), (p.Stackup[1].Thickness, p.Stackup[1].EpsilonR, p.Stackup[1].LossTangent));
         var geometry = GeometryBuilder.Build(p);
         Assert.True(geometry.Success, string.Join("; ", geometry.Errors));
-        Assert.Equal(new Bounds(0, 0, 40, 30), geometry.Model.On("Board").Single().Bounds);
+        Assert.Equal(new Bounds(0, 0, 50, 40), geometry.Model.On("Board").Single().Bounds);
         Assert.NotEmpty(geometry.Model.On("Top"));
         Assert.NotEmpty(geometry.Model.On("Bottom"));
         var via = Assert.Single(p.Vias);
@@ -28,7 +28,11 @@ public class GerberImportTests
     }
 
     [Fact]
-    public void FolderImports() => AssertBoard(GerberBoardImporter.ImportFile(Path.Combine(Set, "board-F_Cu.gbr")));
+    public void FolderImports()
+    {
+        AssertBoard(GerberBoardImporter.ImportFile(Path.Combine(Set, "board-F_Cu.gbr")));
+        AssertBoard(GerberBoardImporter.ImportFile(Path.GetFullPath(Set)));
+    }
 
     [Fact]
     public void ZipImports()
