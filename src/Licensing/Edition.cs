@@ -23,7 +23,7 @@ public static class Edition
 
     /// <summary>Where the use licence of this PC lies.</summary>
     public static string LicensePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "LW RF Studio", "licence.txt");
 
     /// <summary>The use licence of this PC, or <c>null</c>.</summary>

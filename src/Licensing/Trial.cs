@@ -117,7 +117,7 @@ public sealed class WindowsTrialStore : ITrialStore
     private const string RegistryValue = "Trial";
 
     public static string FilePath => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "LW RF Studio", "trial.dat");
 
     public IReadOnlyList<string> ReadAll()
@@ -149,7 +149,7 @@ public sealed class WindowsTrialStore : ITrialStore
     }
 
     private static string SecondFilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
         "LW RF Studio", ".state");
 
     /// <summary>

@@ -28,6 +28,7 @@ public class LicensingTests : IDisposable
     {
         Assert.Equal("Trial", Edition.Name);
         Assert.StartsWith("30-day trial: 30 days left", Edition.Describe());
+        Assert.True(File.Exists(Path.Combine(_home, "data", "LW RF Studio", "trial.dat")));
         Assert.True(Edition.GpuAllowed);
         // Debian's openEMS offers no GPU engine, so even an allowed GPU run takes the CPU.
         Assert.Equal((false, "this openEMS has no GPU engine"), AntennaCore.OpenEms.GpuEngine.Choose("/usr/bin/openEMS", true));

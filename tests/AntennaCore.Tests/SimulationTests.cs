@@ -79,7 +79,8 @@ public class SimulationTests
         var run = runner.RunAsync(GeometryBuilder.Build(project).Model, project.Simulation, WorkDir(), progress, cts.Token);
         await started.Task.WaitAsync(TimeSpan.FromSeconds(30));
         await Task.Delay(1000);
-        var solver = System.Diagnostics.Process.GetProcessesByName("openEMS").Single();
+        var solver = System.Diagnostics.Process.GetProcessById(Directory.EnumerateDirectories("/proc")
+            .Select(d => int.TryParse(Path.GetFileName(d), out var pid) ? pid : 0).Single(IsOwnSolver));
 
         Assert.True(runner.SetPaused(true));
         await Task.Delay(500);
@@ -95,6 +96,17 @@ public class SimulationTests
     }
 
     private static string State(int pid) => File.ReadAllText($"/proc/{pid}/stat").Split(") ")[1][..1];
+
+    /// <summary>Whether <paramref name="pid"/> is an openEMS started by this test process.</summary>
+    private static bool IsOwnSolver(int pid)
+    {
+        try
+        {
+            var stat = File.ReadAllText($"/proc/{pid}/stat").Split(") ");
+            return stat[0].EndsWith("(openEMS") && stat[1].Split(' ')[1] == Environment.ProcessId.ToString();
+        }
+        catch (IOException) { return false; }
+    }
 
     [Fact]
     public async Task UnrequestedGpuAndMissingExecutable()
