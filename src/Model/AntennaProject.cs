@@ -52,11 +52,12 @@ public class AntennaProject
     /// change to anything that geometry depends on changes it.</summary>
     public string DesignHash()
     {
-        // Volumes are left out when there are none, so designs saved before volumes existed keep
-        // the same hash.
+        // Volumes and holes are left out when there are none, so designs saved before they existed
+        // keep the same hash.
         var model = Volumes.Count == 0
             ? (object)new { Parameters, Stackup, Shapes, Feeds, Vias, Simulation }
             : new { Parameters, Stackup, Shapes, Feeds, Vias, Simulation, Volumes };
+        if (Holes.Count > 0) model = new { model, Holes };
         // The first 16 hex characters of a SHA-256 of the indented JSON. The fingerprint depends
         // on property order and serializer options, so changing JsonOptions changes every hash.
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(model, JsonOptions))).Substring(0, 16);

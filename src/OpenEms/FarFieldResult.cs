@@ -65,7 +65,7 @@ public sealed class FarFieldResult
         if (plane == PatternPlane.XY)
         {
             int tHoriz = Nearest(ThetaDeg, 90);
-            for (int p = 0; p < PhiDeg.Length; p++) points.Add((PhiDeg[p], tHoriz, p));
+            for (int p = 0; p < PhiDeg.Length; p++) points.Add(((PhiDeg[p] % 360 + 360) % 360, tHoriz, p));
         }
         else
         {

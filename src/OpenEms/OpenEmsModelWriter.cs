@@ -267,12 +267,12 @@ public static class OpenEmsModelWriter
             // the dumps are taken one line above and one below.
             if (k <= 0 || k + 1 >= mesh.Z.Length)
                 continue;
-            foreach (bool below in new[] { false, true })
+            foreach (bool above in new[] { false, true })
             {
-                // "below" picks the next higher index k+1 and the other side picks k-1.
-                double z = mesh.Z[below ? k + 1 : k - 1];
+                // "above" picks the next higher index k+1 and the other side picks k-1.
+                double z = mesh.Z[above ? k + 1 : k - 1];
                 properties.Add(new XElement("DumpBox",
-                    new XAttribute("ID", id++), new XAttribute("Name", SurfaceCurrents.DumpName(p, below)),
+                    new XAttribute("ID", id++), new XAttribute("Name", SurfaceCurrents.DumpName(p, above)),
                     new XAttribute("DumpType", 11), new XAttribute("DumpMode", 1), new XAttribute("FileType", 1),
                     new XElement("FD_Samples", samples),
                     new XElement("Primitives", Box(0,

@@ -84,7 +84,7 @@ public static class SurfaceCurrents
     public const string BoxName = "current";
 
     /// <summary>The two HDF5 files holding the current near metal layer <paramref name="metalIndex"/>,
-    /// counting metal layers from the bottom of the stack the way the geometry code numbers them.</summary>
+    /// counting metal layers from the top of the stack the way the geometry code numbers them.</summary>
     public static string DumpName(int metalIndex, bool above) => $"{BoxName}_{metalIndex}_{(above ? "hi" : "lo")}";
 
     /// <summary>Whether a simulation folder was produced by a version of the simulation code that knows

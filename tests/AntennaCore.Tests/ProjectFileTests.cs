@@ -21,6 +21,13 @@ public class ProjectFileTests
         var copy = loaded.Clone();
         copy.Parameters.First(p => p.Name == "L").Expression = "18";
         Assert.NotEqual(loaded.DesignHash(), copy.DesignHash());
+
+        var holed = loaded.Clone();
+        holed.Holes.Add(new HoleDef { X = "5", Y = "5" });
+        var withHole = holed.DesignHash();
+        Assert.NotEqual(loaded.DesignHash(), withHole);
+        holed.Holes[0].Diameter = "2";
+        Assert.NotEqual(withHole, holed.DesignHash());
     }
 
     [Fact]

@@ -40,6 +40,21 @@ public class ResultsTests
     }
 
     [Fact]
+    public void XyCutOfAHalfTurnPhiGridRunsFromZeroToOneTurn()
+    {
+        var field = new FarFieldResult
+        {
+            FrequencyHz = 2e9, ThetaDeg = [90], PhiDeg = [-180, -90, 0, 90, 180],
+            ETheta = new Complex[1, 5] { { 1, 2, 3, 4, 1 } }, EPhi = new Complex[1, 5],
+            RadiatedPower = 0.5, Directivity = 1.6, AcceptedPower = 0.6
+        };
+        var cut = field.Cut(PatternPlane.XY);
+
+        Assert.Equal([0.0, 90, 180, 180, 270, 360], cut.AngleDeg);
+        Assert.Equal(field.GainTotalDbi(0, 2), cut.TotalDbi[0]);
+    }
+
+    [Fact]
     public void SavedSweepReadsBackAsAReference()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
