@@ -36,6 +36,7 @@ internal static class GerberReader
         public bool Rect;                          // rectangle: swept along draws
         public PathsD Shape = [];                  // standard apertures
         public List<(bool Dark, PathsD Paths)>? Block;       // aperture block (ABD)
+        public List<GerberFlash>? BlockFlashes;              // the flashes inside the block, block-local
         public string? Function;
     }
 
@@ -66,8 +67,8 @@ internal static class GerberReader
 
         // the dark/clear object list in plotted order (image only), the step & repeat / block stacks
         private List<(bool Dark, PathsD Paths)> _objects = [];
-        private readonly Stack<(int N, List<(bool, PathsD)> Outer)> _blocks = [];
-        private (int X, int Y, double I, double J, int From)? _repeat;
+        private readonly Stack<(int N, List<(bool, PathsD)> Outer, int Flashes)> _blocks = [];
+        private (int X, int Y, double I, double J, int From, int Flashes, int Lines)? _repeat;
 
         // current plated draw, extended while successive blocks start where the previous ended
         private List<PointD>? _poly;
@@ -185,12 +186,20 @@ internal static class GerberReader
             if (_repeat is { } r)
             {
                 var block = _objects.Skip(r.From).ToList();
+                var flashes = _img.Flashes.Skip(r.Flashes).ToList();
+                var lines = _img.Lines.Skip(r.Lines).ToList();
+                var widths = _img.LineWidths.Skip(r.Lines).ToList();
                 for (int yb = 0; yb < r.Y; yb++)
                     for (int xb = 0; xb < r.X; xb++)
                     {
                         if (xb == 0 && yb == 0) continue;          // the original
                         foreach (var (dark, paths) in block)
                             _objects.Add((dark, Clipper.TranslatePaths(paths, xb * r.I, yb * r.J)));
+                        foreach (var f in flashes)
+                            _img.Flashes.Add(f with { At = new PointD(f.At.x + xb * r.I, f.At.y + yb * r.J) });
+                        foreach (var line in lines)
+                            _img.Lines.Add([.. line.Select(q => new PointD(q.x + xb * r.I, q.y + yb * r.J))]);
+                        _img.LineWidths.AddRange(widths);
                     }
                 _repeat = null;
             }
@@ -198,7 +207,7 @@ internal static class GerberReader
             if (m.Success && (int.Parse(m.Groups[1].Value) > 1 || int.Parse(m.Groups[2].Value) > 1))
             {
                 _repeat = (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value),
-                    ParseDouble(m.Groups[3].Value) * _unit, ParseDouble(m.Groups[4].Value) * _unit, _objects.Count);
+                    ParseDouble(m.Groups[3].Value) * _unit, ParseDouble(m.Groups[4].Value) * _unit, _objects.Count, _img.Flashes.Count, _img.Lines.Count);
                 Warn("The file uses step and repeat (a panel?): every copy is imported");
             }
         }
@@ -208,11 +217,13 @@ internal static class GerberReader
         {
             FlushDraw();
             Match m = Regex.Match(cmd, @"^ABD(\d+)");
-            if (m.Success) { _blocks.Push((int.Parse(m.Groups[1].Value), _objects)); _objects = []; return; }
+            if (m.Success) { _blocks.Push((int.Parse(m.Groups[1].Value), _objects, _img.Flashes.Count)); _objects = []; return; }
             if (_blocks.Count > 0)                         // closing AB
             {
-                var (number, outer) = _blocks.Pop();
-                _apertures[number] = new Aperture { Block = _objects, Function = _apAttr.GetValueOrDefault(".AperFunction") };
+                var (number, outer, flashes) = _blocks.Pop();
+                var inner = _img.Flashes.Skip(flashes).ToList();   // placed where the block is flashed
+                _img.Flashes.RemoveRange(flashes, inner.Count);
+                _apertures[number] = new Aperture { Block = _objects, BlockFlashes = inner, Function = _apAttr.GetValueOrDefault(".AperFunction") };
                 _objects = outer;
             }
         }
@@ -672,7 +683,9 @@ internal static class GerberReader
                 pkg = f.Length > 1 ? f[1].Trim() : null;
                 net = f.Length > 2 && f[2].Trim().Length > 0 ? f[2].Trim() : null;
             }
-            _img.Flashes.Add(new GerberFlash(at,
+            if (_ap.BlockFlashes is { } inner)
+                foreach (var f in inner) _img.Flashes.Add(f with { At = Clipper.TranslatePaths(Transform([[f.At]]), at.x, at.y)[0][0] });
+            else _img.Flashes.Add(new GerberFlash(at,
                 Math.Max(_ap.Diameter, Math.Max(_ap.W, _ap.H)) * _scale,
                 _ap.Diameter > 0, _objAttr.GetValueOrDefault(".N") is { Length: > 0 } n ? n : null, pad, pkg, net, _ap.Function));
             if (!image) return;

@@ -54,6 +54,23 @@ public class GerberImportTests
     }
 
     [Fact]
+    public void BlockAndRepeatedFlashesStandWhereTheyArePlaced()
+    {
+        const string text = "%FSLAX46Y46*%\n%MOMM*%\n%ADD10R,1X1*%\n%ADD11C,0.5*%\n%ABD20*%\nD10*\nX1000000Y0D03*\n%AB*%\n"
+            + "D20*\nX10000000Y10000000D03*\nX20000000Y10000000D03*\n"
+            + "%SRX2Y1I30J0*%\nD10*\nX0Y0D03*\nD11*\nX0Y0D02*\nX5000000Y0D01*\n%SR*%\nM02*\n";
+        static (double, double) At(GerberFlash f) => (Math.Round(f.At.x, 6), Math.Round(f.At.y, 6));
+
+        var image = GerberReader.Read(text);
+        Assert.Equal([(11.0, 10.0), (21.0, 10.0), (0.0, 0.0), (30.0, 0.0)], image.Flashes.Select(At));
+        Assert.All(image.Flashes, f => Assert.Equal(1, f.Diameter, 9));
+
+        var lines = GerberReader.Read(text, false);
+        Assert.Equal([0.0, 30.0], lines.Lines.Select(l => Math.Round(l[0].x, 6)));
+        Assert.Equal([0.5, 0.5], lines.LineWidths);
+    }
+
+    [Fact]
     public void ExcellonUnitsZerosAndSlots()
     {
         var inch = ExcellonReader.Read("M48\nINCH,TZ\nT1C0.020\n%\nT1\nX015Y-01\nY002\nT2\nX1Y1\nM30\n");
