@@ -130,7 +130,7 @@ public static class AltiumBoardImporter
                     : !onBottom ? (pad.SizeMiddle, pad.ShapeMiddle)
                     : (pad.SizeBottom, pad.ShapeBottom);
                 var copper = PadCopper(at, size, shape, pad.Rotation, pad.CornerRadiusPercentage);
-                items.Add(new CopperItem { Layer = layer, Net = NetName(pad.NetIndex), Paths = copper, Plated = Mm(pad.HoleSize) > 0 });
+                items.Add(new CopperItem { Layer = layer, Net = NetName(pad.NetIndex), Paths = copper, Plated = Mm(pad.HoleSize) > 0 && pad.IsPlated });
             }
             var component = ComponentName(pad.ComponentIndex);
             var designator = component is null ? (pad.Designator ?? "") : component + "." + pad.Designator;

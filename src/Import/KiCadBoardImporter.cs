@@ -435,7 +435,7 @@ public static class KiCadBoardImporter
 			// Priority 0 is a pad named like a feed, 1 any non-ground pad on an antenna footprint,
 			// 2 a pin function named like a feed.
 			if (PcbGeometry.IsFeedPadName(number))
-				feedPads.Add((number, padLayer, center, 0));
+				feedPads.Add(($"{padRef ?? "FP"}.{number}", padLayer, center, 0));
 			else if (antenna && !IsGround(padNet))
 				feedPads.Add(($"{padRef}.{number}", padLayer, center, 1));
 			else if (pinFunction != null && PcbGeometry.IsFeedPadName(pinFunction))

@@ -99,6 +99,15 @@ public static class MatlabPcbImporter
                 // primitive itself, so later rotate calls stack.
                 if (args.Count >= 2 && primitives.TryGetValue(args[0].Trim(), out var prim) && !composites.ContainsKey(args[0].Trim()))
                 {
+                    // A rotated copy under another name is a new shape; the source keeps its angle.
+                    if (lhs != prim.Name)
+                    {
+                        var copy = new Primitive(lhs, prim.Type);
+                        foreach (var (key, value) in prim.Props) copy.Props[key] = value;
+                        copy.Rotations.AddRange(prim.Rotations);
+                        primitives[lhs] = prim = copy;
+                        composites.Remove(lhs);
+                    }
                     string angle = Simplify(args[1]);
                     if (angle != "0") prim.Rotations.Add(angle);
                     // The axis check is textual: an argument without '-' and without "1]" is
@@ -255,8 +264,8 @@ public static class MatlabPcbImporter
             }
             else
             {
-                viaDiameter = Simplify(StripOuter(core));                   // variable expression in metres
-                warn.Add("ViaDiameter '" + viaDiamExpr + "' uses design variables without .*0.001; assumed to be in mm");
+                viaDiameter = MetresToMm(StripOuter(core));                 // variable expression in metres
+                warn.Add("ViaDiameter '" + viaDiamExpr + "' uses design variables without .*0.001; taken to be in metres");
             }
             // Only a plain constant is checked; 5 mm is a rough ceiling for a via.
             if (variables.Count == 0 && TryConstant(viaDiameter, out double d) && d > 5)
@@ -653,7 +662,14 @@ public static class MatlabPcbImporter
                 continue;
             }
             current.Append(line);
-            lines.Add(current.ToString());
+            // Inside [ ] or { } a newline ends a matrix row, not the statement.
+            string text = current.ToString();
+            if (text.Count(c => c is '[' or '{') > text.Count(c => c is ']' or '}'))
+            {
+                current.Append(line.EndsWith(';') || line.EndsWith(',') ? " " : "; ");
+                continue;
+            }
+            lines.Add(text);
             current.Clear();
         }
         // A trailing continuation at the end of the file is still emitted.

@@ -69,6 +69,9 @@ public class ImportExportTests
         Assert.Equal(3, m.On("top").Count());
         var arm = m.Shapes.Single(s => s.Name == "arm").Bounds;
         Assert.Equal((19, 11, 21, 36), (Math.Round(arm.MinX, 6), Math.Round(arm.MinY, 6), Math.Round(arm.MaxX, 6), Math.Round(arm.MaxY, 6)));
+        var stub = m.Shapes.Single(s => s.Name == "stub").Bounds;
+        Assert.Equal((19, 10, 21, 11), (Math.Round(stub.MinX, 6), Math.Round(stub.MinY, 6), Math.Round(stub.MaxX, 6), Math.Round(stub.MaxY, 6)));
+        Assert.DoesNotContain(m.Shapes, s => s.Name == "bar");
         Assert.Equal(2, m.Vias.Count);
         Assert.Equal((5.0, 5.0, 0.4), (m.Vias[0].Position.X, m.Vias[0].Position.Y, m.Vias[0].Diameter));
         var feed = Assert.Single(m.Feeds);

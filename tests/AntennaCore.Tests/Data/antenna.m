@@ -1,6 +1,7 @@
 % Printed monopole above a ground plane, as a pcbStack script.
 L = 25e-3;
 W = 2e-3;
+VD = 0.4e-3;
 board = antenna.Rectangle;
 board.Center = [0.02 0.015];
 board.Length = 0.04;
@@ -13,10 +14,11 @@ arm = antenna.Rectangle;
 arm.Center = [0.02 0.011+L/2];
 arm.Length = W;
 arm.Width = L;
-stub = antenna.Rectangle;
-stub.Center = [0.02 0.0105];
-stub.Length = W;
-stub.Width = 0.001;
+bar = antenna.Rectangle;
+bar.Center = [0.02 0.0105];
+bar.Length = 0.001;
+bar.Width = W;
+stub = rotate(bar, 90);
 top = arm + stub + ground;
 d = dielectric('Name', 'FR4', 'EpsilonR', 4.3, 'LossTangent', 0.02, 'Thickness', 1.6e-3);
 p = pcbStack;
@@ -24,5 +26,6 @@ p.BoardShape = board;
 p.BoardThickness = 1.6e-3;
 p.Layers = {top, d, ground};
 p.FeedLocations = [0.02 0.0105 1 3];
-p.ViaLocations = [0.005 0.005 1 3; 0.035 0.005 1 3];
-p.ViaDiameter = 0.4e-3;
+p.ViaLocations = [0.005 0.005 1 3
+                  0.035 0.005 1 3];
+p.ViaDiameter = VD;
