@@ -48,7 +48,7 @@ public static class AltiumFootprintWriter {
         // Only the first feed becomes a pad; any further feeds are not exported.
         if (model.Feeds.Count > 0) {
             var feed = model.Feeds[0];
-            var size = Mm(0.5);
+            var size = Mm(ExportGeometry.FeedPadSize);
             component.AddPad(new PcbPad {
                 Designator = "1",
                 Location = Pt(g, feed.Start),

@@ -81,7 +81,7 @@ public static class EagleLibraryWriter
             int lay = g.FeedMetalIndex == nm - 1 && nm > 1 ? 16 : 1;
             pkg.Add(new XElement("smd",
                 new XAttribute("name", "FEED"),
-                A("x", fp.X), A("y", fp.Y), A("dx", 0.5), A("dy", 0.5),
+                A("x", fp.X), A("y", fp.Y), A("dx", ExportGeometry.FeedPadSize), A("dy", ExportGeometry.FeedPadSize),
                 new XAttribute("layer", lay)));
         }
         var padNames = new List<string>();

@@ -139,7 +139,7 @@ public static class AltiumBoardImporter
                 // A plated pad hole becomes a through via from the top layer to the bottom layer.
                 // A non-plated hole is only cut as a drill hole.
                 if (pad.IsPlated) { viaInfo.Add((designator, at, byLayer[order[0]], byLayer[order[^1]], Mm(pad.HoleSize))); viaCenters.Add(at); }
-                else { holesInDielectric++; holes.Add(PcbGeometry.Circle(at.x, at.y, Mm(pad.HoleSize) / 2, BottomLayer)); }
+                else { holesInDielectric++; holes.Add(PcbGeometry.Circle(at.x, at.y, Mm(pad.HoleSize) / 2)); }
             }
             if (layers.Count > 0)
             {
@@ -157,7 +157,7 @@ public static class AltiumBoardImporter
             if (from < 0 || to < 0) { to = order.Count - 1; from = 0; }
             if (from > to) (from, to) = (to, from);
             for (int L = from; L <= to; L++)
-                items.Add(new CopperItem { Layer = byLayer[order[L]], Net = NetName(via.NetIndex), Paths = [PcbGeometry.Circle(at.x, at.y, Mm(via.Diameter) / 2, BottomLayer)] });
+                items.Add(new CopperItem { Layer = byLayer[order[L]], Net = NetName(via.NetIndex), Paths = [PcbGeometry.Circle(at.x, at.y, Mm(via.Diameter) / 2)] });
             // Vias are numbered Via1, Via2… by counting earlier names starting with "Via". Plated
             // pads in viaInfo carry designators, so they are only counted if those begin with
             // "Via".

@@ -159,7 +159,7 @@ public static class EagleBoardImporter
                 {
                     "square" => new PathsD { new PathD([.. Rect(x, y, outer, outer, rot).Select(q => T(q.x, q.y))]) },
                     "long" => Stroke([T(x - cr, y - sr), T(x + cr, y + sr)], outer, true),
-                    _ => new PathsD { Circle(pc.x, pc.y, outer / 2, 32) },
+                    _ => new PathsD { Circle(pc.x, pc.y, outer / 2) },
                 };
                 string pname = (string)p.Attribute("name")!;
                 string? net = netOf.GetValueOrDefault((elName, pname));
@@ -216,7 +216,7 @@ public static class EagleBoardImporter
                     double dia = v.Attribute("diameter") is { Value: var d } && double.Parse(d, CultureInfo.InvariantCulture) > 0
                         ? double.Parse(d, CultureInfo.InvariantCulture)
                         : drill + 2 * rules.Restring(pour ? "ViaOuter" : "ViaInner", drill);
-                    copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName, Paths = [.. new PathsD { Circle(D(v, "x"), D(v, "y"), dia / 2, 32) }] });
+                    copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName, Paths = [.. new PathsD { Circle(D(v, "x"), D(v, "y"), dia / 2) }] });
                 }
                 project.Vias.Add(new ViaDef
                 {
@@ -325,7 +325,7 @@ public static class EagleBoardImporter
         {
             // Holes are never on a layer. Each one is counted and added as a non-plated circle,
             // which the pours later keep clear of.
-            if (c.Name.LocalName == "hole") { holes++; var p = t(D(c, "x"), D(c, "y")); npth.Add(Circle(p.x, p.y, D(c, "drill") / 2, 32)); continue; }
+            if (c.Name.LocalName == "hole") { holes++; var p = t(D(c, "x"), D(c, "y")); npth.Add(Circle(p.x, p.y, D(c, "drill") / 2)); continue; }
             int layer = c.Attribute("layer") is { } la ? (int)la : -1;
             if (mapLayer != null) layer = mapLayer(layer);
             // Only copper layers 1-16 that are in the stack get a name. Everything else is
@@ -360,7 +360,7 @@ public static class EagleBoardImporter
                     double rad = D(c, "radius"), w = D(c, "width");
                     var pc = Circle(ct.x, ct.y, rad, 64);
                     if (dimension) outline.Add([.. pc, pc[0]]);
-                    else copper.Add(new CopperItem { Layer = name!, Paths = w > 0 ? Clipper.InflatePaths(new PathsD { pc }, w / 2, JoinType.Round, EndType.Joined, 2, 4) : [pc] });
+                    else copper.Add(new CopperItem { Layer = name!, Paths = w > 0 ? Clipper.InflatePaths(new PathsD { pc }, w / 2, JoinType.Round, EndType.Joined, 2, Precision) : [pc] });
                     break;
             }
         }

@@ -277,7 +277,7 @@ internal static class GerberReader
         private static PathsD WithHole(PathsD shape, double hole)
         {
             if (hole > 0 && shape.Count > 0)
-                return PcbGeometry.Difference(shape, [PcbGeometry.Circle(0, 0, hole / 2, 32)]);
+                return PcbGeometry.Difference(shape, [PcbGeometry.Circle(0, 0, hole / 2)]);
             return shape;
         }
 

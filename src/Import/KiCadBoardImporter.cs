@@ -140,7 +140,7 @@ public static class KiCadBoardImporter
 						{
 							Layer = copperLayers[cv],
 							Net = ApiName(it),
-							Paths = [PcbGeometry.Circle(at.x, at.y, vsize / 2, 32)]
+							Paths = [PcbGeometry.Circle(at.x, at.y, vsize / 2)]
 						});
 					// Only "Via"-named entries are counted, so via numbering skips the plated pad
 					// holes that share this list.
@@ -404,7 +404,7 @@ public static class KiCadBoardImporter
 				var hole = Place(holeAt.x, holeAt.y, padAt?.D(3) ?? 0);
 				PathsD cut;
 				if (Math.Abs(dw - dh) < 1e-9)
-					cut = [PcbGeometry.Circle(holeAt.x, holeAt.y, dw / 2, 32)];
+					cut = [PcbGeometry.Circle(holeAt.x, holeAt.y, dw / 2)];
 				else
 				{
 					// A slot is a centre line the length of the size difference, stroked with the
@@ -637,11 +637,11 @@ public static class KiCadBoardImporter
 		switch (shape)
 		{
 			case "circle":
-				return [PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2, 32)];
+				return [PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2)];
 			case "oval":
 			{
 				double segLen = Math.Abs(w - h) / 2;
-				if (segLen < 1e-9) return [PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2, 32)];
+				if (segLen < 1e-9) return [PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2)];
 				var line = w > h ? new List<PointD> { local(-segLen, 0), local(segLen, 0) }
 					 : [local(0, -segLen), local(0, segLen)];
 				return PcbGeometry.Stroke(line, Math.Min(w, h));
@@ -671,7 +671,7 @@ public static class KiCadBoardImporter
 				var paths = new PathsD();
 				string? anchor = pad["options"]?["anchor"]?.S(1);
 				if (anchor == "circle")
-					paths.Add(PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2, 32));
+					paths.Add(PcbGeometry.Circle(local(0, 0).x, local(0, 0).y, w / 2));
 				else
 					paths.Add(PcbGeometry.Positive(Box(w, h)));
 				foreach (var prim in pad["primitives"]?.Items.Skip(1) ?? Array.Empty<SExpr>())

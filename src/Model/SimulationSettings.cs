@@ -24,7 +24,7 @@ public class SimulationSettings
     /// How many wavelengths of air the box keeps at the lowest frequency — the
     /// buffer between the structure and the radiation boundary.
     /// </summary>
-    public double AutoAirWavelengths { get; set; } = 0.5;
+    public double AutoAirWavelengths { get; set; } = DefaultAutoAirWavelengths;
 
     /// <summary>
     /// Override for the auto-sized air box, in mm.
@@ -186,7 +186,7 @@ public class AccuracySettings
     /// Defaults to the same 0.5 as the live setting, so a snapshot read without this field still
     /// restores the default air buffer.
     /// </summary>
-    public double AutoAirWavelengths { get; set; } = 0.5;
+    public double AutoAirWavelengths { get; set; } = SimulationSettings.DefaultAutoAirWavelengths;
     public double EndCriteriaDb { get; set; }
     public bool FarField { get; set; }
 

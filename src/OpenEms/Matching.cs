@@ -32,7 +32,7 @@ public sealed record Mismatch(double Reflection)
 public static class RfConversions
 {
 
-    public const double SpeedOfLight = 2.99792458e8;
+    public const double SpeedOfLight = Constants.C0;
 
     /// <summary>Return loss in dB, of either sign, to reflection and match.</summary>
     public static Mismatch FromReturnLoss(double db) =>

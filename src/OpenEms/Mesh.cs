@@ -3,8 +3,6 @@ namespace AntennaCore.OpenEms;
 /// <summary>The rectilinear FDTD grid: the coordinate lines of each axis, in mm.</summary>
 public sealed class Mesh
 {
-    private const double C0 = 2.99792458e8; // m/s
-
     public double[] X { get; init; } = [];
     public double[] Y { get; init; } = [];
     public double[] Z { get; init; } = [];
@@ -18,7 +16,7 @@ public sealed class Mesh
     public double EstimatedTimestep()
     {
         double dx = MinStep(X) * 1e-3, dy = MinStep(Y) * 1e-3, dz = MinStep(Z) * 1e-3;
-        return 1.0 / (C0 * Math.Sqrt(1 / (dx * dx) + 1 / (dy * dy) + 1 / (dz * dz)));
+        return 1.0 / (Constants.C0 * Math.Sqrt(1 / (dx * dx) + 1 / (dy * dy) + 1 / (dz * dz)));
     }
 
     private static double MinStep(double[] lines) =>

@@ -20,8 +20,6 @@ public static class MeshGenerator
     /// </summary>
     public const double MaxNeighbourRatio = 2.5;
 
-    private const double C0 = 2.99792458e8; // m/s
-
     public static Mesh Generate(EvaluatedModel model, SimulationSettings sim)
     {
         double fStop = sim.FStopGHz * 1e9;
@@ -29,7 +27,7 @@ public static class MeshGenerator
 
         // lambda0 is in mm. Example: fStop 10 GHz gives lambda0 ≈ 29.98 mm and cellPerWave ≈ 1.50
         // mm.
-        double lambda0 = C0 / fStop * 1e3;             // mm, in free space
+        double lambda0 = Constants.C0 / fStop * 1e3;   // mm, in free space
         double cellPerWave = lambda0 / 20.0;           // 20 cells per wavelength
 
         // Fine in-plane cell: wavelength/20 in the densest dielectric, at most
@@ -51,8 +49,8 @@ public static class MeshGenerator
 
         // Air margin: sim.AirMargin if set, otherwise AutoAirWavelengths (default 0.5)
         // wavelengths at the mid frequency, with a 20 mm floor.
-        double lambda0Mid = C0 / fMid * 1e3;
-        double airWavelengths = sim.AutoAirWavelengths > 0 ? sim.AutoAirWavelengths : 0.5;
+        double lambda0Mid = Constants.C0 / fMid * 1e3;
+        double airWavelengths = sim.AutoAirWavelengths > 0 ? sim.AutoAirWavelengths : SimulationSettings.DefaultAutoAirWavelengths;
         // Example: 1–3 GHz gives lambda0Mid ≈ 149.9 mm, so the default margin is ≈ 75 mm. The 20
         // mm floor only matters above ≈ 7.5 GHz.
         double margin = sim.AirMargin > 0 ? sim.AirMargin : System.Math.Max(20.0, lambda0Mid * airWavelengths);

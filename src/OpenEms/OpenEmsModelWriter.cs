@@ -35,7 +35,7 @@ public static class OpenEmsModelWriter
             bool isMetal = volume.Material == VolumeMaterial.Metal;
             // Conductivity from loss tangent, kappa = omega * eps0 * epsR * tanD; for example 2
             // GHz, epsR 4.4 and tanD 0.02 give about 0.0098 S/m.
-            double kappa = omega * 8.8541878128e-12 * volume.EpsilonR * volume.LossTangent;
+            double kappa = omega * Constants.Eps0 * volume.EpsilonR * volume.LossTangent;
             var material = isMetal
                 ? new XElement("Metal", new XAttribute("ID", materialId++), new XAttribute("Name", "volume_" + volume.Name), Fill(150, 150, 160, 200))
                 : new XElement("Material", new XAttribute("ID", materialId++), new XAttribute("Name", "volume_" + volume.Name), Fill(200, 190, 160, 70),
@@ -55,7 +55,7 @@ public static class OpenEmsModelWriter
         {
             foreach (var dielectric in model.DielectricLayers)
             {
-                double kappa = omega * 8.8541878128e-12 * dielectric.EpsilonR * dielectric.LossTangent;
+                double kappa = omega * Constants.Eps0 * dielectric.EpsilonR * dielectric.LossTangent;
                 var material = new XElement("Material",
                     new XAttribute("ID", materialId++), new XAttribute("Name", "dielectric_" + dielectric.Name), Fill(30, 140, 60, 120),
                     new XElement("Property", new XAttribute("Epsilon", F(dielectric.EpsilonR)), new XAttribute("Kappa", F(kappa))));

@@ -95,7 +95,7 @@ public class OpenEmsRunner
         var mesh = MeshGenerator.Generate(model, sim);
         // Port number 1 here must match the probe names LoadResults and the far-field reader look
         // up. Only the first port is ever written or read.
-        OpenEmsModelWriter.Build(model, mesh, sim, 1).Save(Path.Combine(simDir, "antenna.xml"));
+        OpenEmsModelWriter.Build(model, mesh, sim, 1).Save(Path.Combine(simDir, OpenEmsModelWriter.ModelFileName));
         return mesh;
     }
 
@@ -139,7 +139,7 @@ public class OpenEmsRunner
         {
             async Task<(int Code, string? Abort, bool OutOfMemory)> Solve(string engine)
             {
-                var arguments = $"\"antenna.xml\" {engine}";
+                var arguments = $"\"{OpenEmsModelWriter.ModelFileName}\" {engine}";
                 var startInfo = new ProcessStartInfo(OpenEmsExe, arguments)
                 {
                     WorkingDirectory = simDir,
