@@ -80,7 +80,7 @@ public static class AltiumBoardImporter
         var items = new List<CopperItem>();
         var viaCenters = new List<Clipper2Lib.PointD>();
         var viaInfo = new List<(string Name, Clipper2Lib.PointD Xy, string From, string To, double Diameter)>();
-        var feedCandidates = new List<(string Name, string Net, Clipper2Lib.PointD Xy, int Rank)>();
+        var feedCandidates = new List<(string Name, string Layer, Clipper2Lib.PointD Xy, int Rank)>();
         int skipped = 0, holesInDielectric = 0;
         var holes = new Clipper2Lib.PathsD();
         foreach (var t in doc.Tracks.OfType<PcbTrack>())
@@ -143,9 +143,9 @@ public static class AltiumBoardImporter
             }
             if (layers.Count > 0)
             {
-                string net = NetName(pad.NetIndex), comp = ComponentName(pad.ComponentIndex), des = pad.Designator;
+                string? net = NetName(pad.NetIndex), des = pad.Designator;
                 if (des is not null && PcbGeometry.IsFeedPadName(des)) feedCandidates.Add((designator, layers[0], at, 0));
-                else if (comp is not null && Regex.IsMatch(comp, "^(AE|ANT)\\d", RegexOptions.IgnoreCase) && !IsGround(net)) feedCandidates.Add((designator, layers[0], at, 1));
+                else if (component is not null && Regex.IsMatch(component, "^(AE|ANT)\\d", RegexOptions.IgnoreCase) && !IsGround(net)) feedCandidates.Add((designator, layers[0], at, 1));
                 else if (net is not null && PcbGeometry.IsFeedPadName(net.TrimStart('/'))) feedCandidates.Add((designator + " (net " + net + ")", layers[0], at, 2));
             }
         }
@@ -185,38 +185,37 @@ public static class AltiumBoardImporter
         if (board.Count == 0) { board = PcbGeometry.FallbackBoard(boards, items, viaCenters); warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the board", board) : "No board shape in the file: the dielectric is missing"); }
 
         // ---------------------------------------------------------------- project
-        var layerByAltium = new Dictionary<string, Clipper2Lib.PathsD>();
+        var perLayer = new Dictionary<string, Clipper2Lib.PathsD>();
         var layerOf = order.Select(l => byLayer[l]).ToList();
         foreach (var l in layerOf)
         {
             var copper = new Clipper2Lib.PathsD(items.Where(c => c.Layer == l).SelectMany(c => c.Paths));
-            if (copper.Count > 0) layerByAltium[l] = PcbGeometry.Union(copper);
+            if (copper.Count > 0) perLayer[l] = PcbGeometry.Union(copper);
         }
         // Copper is clipped to the board before the origin is taken, so the extents come from the
         // board, or from the copper when there is no board.
-        PcbGeometry.ClipToBoard(layerByAltium, board, warnings);
-        var ext = Clipper2Lib.Clipper.GetBounds(board.Count > 0 ? board : new Clipper2Lib.PathsD(layerByAltium.Values.SelectMany(p => p)));
+        PcbGeometry.ClipToBoard(perLayer, board, warnings);
+        var ext = Clipper2Lib.Clipper.GetBounds(board.Count > 0 ? board : new Clipper2Lib.PathsD(perLayer.Values.SelectMany(p => p)));
         // Clipper's bounds "top" is the minimum y, so the lower-left corner of the board becomes
         // 0, 0 in the y-up Altium frame.
         double ox = ext.left, oy = ext.top;
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Shift(board), "Board");
-        var byAntName = new Dictionary<string, Clipper2Lib.PathsD>();
+        var shifted = new Dictionary<string, Clipper2Lib.PathsD>();
         foreach (var l in layerOf)
-            if (layerByAltium.TryGetValue(l, out var paths)) { byAntName[l] = Shift(paths); PcbGeometry.AddShapes(project, l, byAntName[l], ShapePrefix(l)); }
+            if (perLayer.TryGetValue(l, out var paths)) { shifted[l] = Shift(paths); PcbGeometry.AddShapes(project, l, shifted[l], ShapePrefix(l)); }
         foreach (var (designator, xy, from, to, d) in viaInfo)
             project.Vias.Add(new AntennaCore.Model.ViaDef { Name = designator, X = PcbGeometry.Num(xy.x - ox), Y = PcbGeometry.Num(xy.y - oy), FromLayer = from, ToLayer = to, Diameter = PcbGeometry.Num(d) });
         PcbGeometry.DropViasOutside(project, Shift(board), warnings);
         PcbGeometry.AddHoles(project, holes, ox, oy);
 
-        var available = order.Select(l => byLayer[l]).ToList();
         if (feedCandidates.Count > 0)
         {
             var best = feedCandidates.OrderBy(p => p.Rank).First();
             // The candidates are handed over best rank first, so feed 0 placed next is the best
             // one; OrderBy is stable, so file order breaks ties.
-            PcbGeometry.RegisterFeeds(result, feedCandidates.OrderBy(p => p.Rank).Select(p => (p.Name, p.Net, p.Xy.x - ox, p.Xy.y - oy)).ToList(), available, byAntName);
+            PcbGeometry.RegisterFeeds(result, feedCandidates.OrderBy(p => p.Rank).Select(p => (p.Name, p.Layer, p.Xy.x - ox, p.Xy.y - oy)).ToList(), layerOf, shifted);
             result.PlaceFeed(0, warnings);
             var sameRank = feedCandidates.Where(p => p.Rank == best.Rank).Select(p => p.Name).Distinct().ToList();
             if (sameRank.Count > 1) warnings.Add("Several feed-like pads (" + string.Join(", ", sameRank) + "); the first one is used");

@@ -212,10 +212,10 @@ public static class EagleBoardImporter
                 foreach (var layer in span)
                 {
                     // vias on the outer layers use the outer restring, inner layers the inner one
-                    bool pour = layer == stackLayers[0] || layer == stackLayers[^1];
+                    bool outer = layer == stackLayers[0] || layer == stackLayers[^1];
                     double dia = v.Attribute("diameter") is { Value: var d } && double.Parse(d, CultureInfo.InvariantCulture) > 0
                         ? double.Parse(d, CultureInfo.InvariantCulture)
-                        : drill + 2 * rules.Restring(pour ? "ViaOuter" : "ViaInner", drill);
+                        : drill + 2 * rules.Restring(outer ? "ViaOuter" : "ViaInner", drill);
                     copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName, Paths = [.. new PathsD { Circle(D(v, "x"), D(v, "y"), dia / 2) }] });
                 }
                 project.Vias.Add(new ViaDef
@@ -245,7 +245,7 @@ public static class EagleBoardImporter
         double restrict = rules.Mm("mdCopperDimension", 0.3);
         // The pours are shrunk by the copper-to-dimension clearance, 0.3 mm by default, so poured
         // copper stays that far inside the board edge.
-        PathsD? board2 = region.Count > 0 ? Inflate(region, -restrict) : null;
+        PathsD? insetBoard = region.Count > 0 ? Inflate(region, -restrict) : null;
         var signalCopper = new List<CopperItem>();
         foreach (var (poly, net) in pours)
         {
@@ -258,17 +258,17 @@ public static class EagleBoardImporter
             var isolate = poly.Attribute("isolate");
             // A polygon's own isolate value overrides the wire-to-wire rule. An unreadable value
             // gives 0, which means no clearance.
-            double flat = isolate == null ? rules.Mm("mdWireWire", 0.2)
+            double isolation = isolate == null ? rules.Mm("mdWireWire", 0.2)
                        : ParseLength(isolate.Value).GetValueOrDefault();
             var shape = PolygonPath(poly, Identity);
-            PathsD poured = board2 != null ? Intersect([shape], board2) : Union([shape]);
+            PathsD poured = insetBoard != null ? Intersect([shape], insetBoard) : Union([shape]);
             // the other nets on this layer, inflated by the isolation distance
             var others = new PathsD(copper.Where(c => c.Layer == ln && c.Net != net).SelectMany(c => c.Paths));
             var cuts = new PathsD(pours.Where(p => (string?)p.Polygon.Attribute("pour") == "cutout" && (int)p.Polygon.Attribute("layer")! == layer)
                 .Select(p => Positive(PolygonPath(p.Polygon, Identity))));
-            if (others.Count > 0) poured = Difference(poured, Inflate(Union(others), flat));
+            if (others.Count > 0) poured = Difference(poured, Inflate(Union(others), isolation));
             if (cuts.Count > 0) poured = Difference(poured, cuts);
-            if (npth.Count > 0) poured = Difference(poured, Inflate(npth, flat));
+            if (npth.Count > 0) poured = Difference(poured, Inflate(npth, isolation));
             signalCopper.Add(new CopperItem { Layer = ln, Net = net, Paths = poured });
         }
         // The pours are added only after the loop, so a pour never cuts clearance around another
@@ -428,9 +428,9 @@ public static class EagleBoardImporter
         if (string.IsNullOrWhiteSpace(setup)) return [];
         // Strips the "[n:" and ":n]" markers so that only the layer numbers are left as digit
         // runs. Numbers outside 1-16 and repeats are then dropped.
-        var setup2 = System.Text.RegularExpressions.Regex.Replace(setup, @"\[\d+:|:\d+\]", "");
+        var stripped = System.Text.RegularExpressions.Regex.Replace(setup, @"\[\d+:|:\d+\]", "");
         var result = new List<int>();
-        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(setup2, @"\d+"))
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(stripped, @"\d+"))
         {
             int v = int.Parse(m.Value, CultureInfo.InvariantCulture);
             if (v is >= 1 and <= 16 && !result.Contains(v)) result.Add(v);

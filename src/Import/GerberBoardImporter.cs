@@ -285,7 +285,7 @@ public static class GerberBoardImporter
         PcbGeometry.AddHoles(project, npth.Select(h => PcbGeometry.Circle(h.p.x, h.p.y, h.d / 2)), ox, oy);
 
         // Feeds: the RF connector pad, found by its pin name, its part (AE*/ANT*) or its net.
-        var feedPads = new List<(string net, string refdes, PointD position, int quality)>();
+        var feedPads = new List<(string label, string layer, PointD position, int quality)>();
         bool hadNets = false;
         // How good a feed a pad is (0 best), or -1 if it is none.
         int padQuality(string? net, string? refdes, string? pad)
@@ -308,8 +308,6 @@ public static class GerberBoardImporter
                     var label = (f.RefDes != null ? f.RefDes + "." + f.Pin : "pad") + (f.PinName != null ? " " + f.PinName : "")
                         + (f.Net != null ? " (net " + f.Net + ")" : "");
                     int q = padQuality(f.Net, f.RefDes, f.PinName ?? f.Pin);
-                    // In this tuple the net slot holds the display label and the refdes slot holds
-                    // the layer name.
                     if (q >= 0) feedPads.Add((label, names[i], f.At, q));
                 }
         // Best first: a pad named RF/FEED, then an antenna part's other pad, then a pad on the RF net.
@@ -318,12 +316,12 @@ public static class GerberBoardImporter
             // OrderBy is stable, so among equal qualities the order of the copper files, Top
             // first, is kept.
             var best = feedPads.OrderBy(p => p.quality).First();
-            PcbGeometry.RegisterFeeds(r, feedPads.OrderBy(p => p.quality).Select(p => (p.net, p.refdes, PcbGeometry.Snap(p.position.x - ox), PcbGeometry.Snap(p.position.y - oy))).ToList(),
+            PcbGeometry.RegisterFeeds(r, feedPads.OrderBy(p => p.quality).Select(p => (p.label, p.layer, PcbGeometry.Snap(p.position.x - ox), PcbGeometry.Snap(p.position.y - oy))).ToList(),
                 names, shifted, null);
             // Feed 0 is the best-ranked pad.
             r.PlaceFeed(0, warnings);
             // Only distinct labels of the best quality are compared; the warning names at most 8.
-            var feedOffered = feedPads.Where(p => p.quality == best.quality).Select(p => p.net).Distinct().ToList();
+            var feedOffered = feedPads.Where(p => p.quality == best.quality).Select(p => p.label).Distinct().ToList();
             if (feedOffered.Count > 1) warnings.Add("Several feed-like pads (" + string.Join(", ", feedOffered.Take(8)) + "); the first one is used");
         }
         else warnings.Add(hadNets

@@ -675,19 +675,19 @@ internal static class GerberReader
         private void Flash(PointD at)
         {
             if (_ap is null) { Warn("Flash without an aperture: ignored"); return; }
-            string? net = null, pkg = null, pad = null;
+            string? refDes = null, pin = null, pinName = null;
             if (_objAttr.TryGetValue(".P", out string? p))
             {
                 string[] f = p.Split(',');
-                pad = f[0].Trim();
-                pkg = f.Length > 1 ? f[1].Trim() : null;
-                net = f.Length > 2 && f[2].Trim().Length > 0 ? f[2].Trim() : null;
+                refDes = f[0].Trim();
+                pin = f.Length > 1 ? f[1].Trim() : null;
+                pinName = f.Length > 2 && f[2].Trim().Length > 0 ? f[2].Trim() : null;
             }
             if (_ap.BlockFlashes is { } inner)
                 foreach (var f in inner) _img.Flashes.Add(f with { At = Clipper.TranslatePaths(Transform([[f.At]]), at.x, at.y)[0][0] });
             else _img.Flashes.Add(new GerberFlash(at,
                 Math.Max(_ap.Diameter, Math.Max(_ap.W, _ap.H)) * _scale,
-                _ap.Diameter > 0, _objAttr.GetValueOrDefault(".N") is { Length: > 0 } n ? n : null, pad, pkg, net, _ap.Function));
+                _ap.Diameter > 0, _objAttr.GetValueOrDefault(".N") is { Length: > 0 } n ? n : null, refDes, pin, pinName, _ap.Function));
             if (!image) return;
 
             if (_ap.Block is not null)

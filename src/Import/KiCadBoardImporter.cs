@@ -60,13 +60,13 @@ public static class KiCadBoardImporter
 		var copperSet = copperLayers.ToHashSet();
 
 		// --- 2. Stackup: dielectrics between the copper pairs ---
-		var dies = ReadStackup(root["setup"]?["stackup"], copperSet);
+		var dielectrics = ReadStackup(root["setup"]?["stackup"], copperSet);
 		// The stackup is used only if it gives exactly one positive-thickness dielectric per gap
 		// between copper layers; otherwise all gaps are replaced.
-		if (dies.Count != copperLayers.Count - 1 || dies.Any(d => d.T <= 0))
+		if (dielectrics.Count != copperLayers.Count - 1 || dielectrics.Any(d => d.T <= 0))
 		{
 			var thickness = root["general"]?["thickness"]?.D(1, 1.6) ?? 1.6;
-			dies = Enumerable.Repeat(
+			dielectrics = Enumerable.Repeat(
 				new Dielectric(thickness / (copperLayers.Count - 1), 4.5, 0.02), copperLayers.Count - 1).ToList();
 			warnings.Add($"No physical stackup in the board setup: {PcbGeometry.Num(thickness)} mm of FR-4 (4.5 / 0.02) split evenly between the copper layers. Check the stackup.");
 		}
@@ -74,9 +74,9 @@ public static class KiCadBoardImporter
 		for (int i = 0; i < copperLayers.Count; i++)
 		{
 			project.Stackup.Add(new StackLayer { Name = copperLayers[i], Kind = StackKind.Metal });
-			if (i < dies.Count)
+			if (i < dielectrics.Count)
 			{
-				var d = dies[i];
+				var d = dielectrics[i];
 				project.Stackup.Add(new StackLayer
 				{
 					Name = $"Dielectric{i + 1}",
@@ -100,7 +100,7 @@ public static class KiCadBoardImporter
 		var npth = new PathsD();
 		var zones = new List<SExpr>();
 		var vias = new List<(string Name, PointD At, string From, string To, double Diameter)>();
-		var feedPads = new List<(string Net, string Layer, PointD At, int Pri)>();
+		var feedPads = new List<(string Name, string Layer, PointD At, int Pri)>();
 		var allPads = new List<(string Name, string Layer, PointD At)>();
 		int holes = 0;
 		int tracksOffCopper = 0, textOnCopper = 0;
@@ -119,7 +119,7 @@ public static class KiCadBoardImporter
 					copper.Add(new CopperItem
 					{
 						Layer = layer,
-						Net = ApiName(it),
+						Net = NetName(it),
 						Paths = PcbGeometry.Stroke(centerline, it["width"]?.D() ?? 0.25)
 					});
 					break;
@@ -139,7 +139,7 @@ public static class KiCadBoardImporter
 						copper.Add(new CopperItem
 						{
 							Layer = copperLayers[cv],
-							Net = ApiName(it),
+							Net = NetName(it),
 							Paths = [PcbGeometry.Circle(at.x, at.y, vsize / 2)]
 						});
 					// Only "Via"-named entries are counted, so via numbering skips the plated pad
@@ -203,13 +203,13 @@ public static class KiCadBoardImporter
 		}
 
 		// --- 5. Zone fills (prefer ready fills stored in the file) ---
-		int vunfilled = 0, keepouts = 0;
+		int unfilled = 0, keepouts = 0;
 		var zoneCopper = new List<CopperItem>();
 		foreach (var z in zones)
 		{
 			if (z["keepout"] != null) { keepouts++; continue; }
-			var zlayers = ApLayers((z["layers"]?.Atoms ?? []).Concat(z["layer"]?.Atoms ?? [])).ToList();
-			var net = ApiName(z);
+			var zlayers = ExpandLayers((z["layers"]?.Atoms ?? []).Concat(z["layer"]?.Atoms ?? [])).ToList();
+			var net = NetName(z);
 			var fills = z.All("filled_polygon").ToList();
 			if (fills.Count > 0)
 			{
@@ -238,7 +238,7 @@ public static class KiCadBoardImporter
 			{
 				var poly = new PathD(PtsPoints(z["polygon"]?["pts"], flip));
 				if (poly.Count < 3 || zlayers.Count == 0) continue;
-				vunfilled++;
+				unfilled++;
 				double zmargin = z["connect_pads"]?["clearance"]?.D() ?? 0.5;
 				// An unfilled zone is approximated as its outline inside the board shrunk by the
 				// clearance, or the outline alone when there is no board.
@@ -262,8 +262,8 @@ public static class KiCadBoardImporter
 		// Added after the loop so that one unfilled zone's approximation is not subtracted from
 		// another's.
 		copper.AddRange(zoneCopper);
-		if (vunfilled > 0)
-			warnings.Add($"{vunfilled} zone(s) are not filled in the file: their copper is approximated. Fill all zones in KiCad (B) and save for the exact copper.");
+		if (unfilled > 0)
+			warnings.Add($"{unfilled} zone(s) are not filled in the file: their copper is approximated. Fill all zones in KiCad (B) and save for the exact copper.");
 		if (keepouts > 0) warnings.Add($"{keepouts} keep-out zone(s) ignored");
 		if (holes > 0)
 			warnings.Add($"{holes} non-plated hole(s): shown in 3D, but not cut out of the dielectric in the simulation");
@@ -289,13 +289,13 @@ public static class KiCadBoardImporter
 			warnings.Add($"Coordinates: x = KiCad x − {PcbGeometry.Num(ox)}, y = {PcbGeometry.Num(-oy)} − KiCad y (y flipped, board corner at 0, 0)");
 
 		// --- 7. Into the project: Board + layers ---
-		if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Api(board), "Board");
-		var apiLayers = new Dictionary<string, PathsD>();
+		if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Shift(board), "Board");
+		var shifted = new Dictionary<string, PathsD>();
 		foreach (var l in copperLayers)
 			if (perLayer.TryGetValue(l, out var ps))
 			{
-				apiLayers[l] = Api(ps);
-				PcbGeometry.AddShapes(project, l, apiLayers[l], l.Replace('.', '_'));
+				shifted[l] = Shift(ps);
+				PcbGeometry.AddShapes(project, l, shifted[l], l.Replace('.', '_'));
 			}
 		foreach (var v in vias)
 			project.Vias.Add(new ViaDef
@@ -307,26 +307,26 @@ public static class KiCadBoardImporter
 				ToLayer = v.To,
 				Diameter = PcbGeometry.Num(v.Diameter)
 			});
-		PcbGeometry.DropViasOutside(project, Api(board), warnings);
+		PcbGeometry.DropViasOutside(project, Shift(board), warnings);
 		PcbGeometry.AddHoles(project, npth, ox, oy);
 
 		// --- 8. Feed port ---
-		var feedNames = feedPads.Select(p => p.Net).ToHashSet();
+		var feedNames = feedPads.Select(p => p.Name).ToHashSet();
 		PcbGeometry.RegisterFeeds(result,
-			feedPads.OrderBy(p => p.Pri).Select(p => (p.Net, p.Layer, p.At.x - ox, p.At.y - oy)).ToList(),
-			copperLayers, apiLayers,
+			feedPads.OrderBy(p => p.Pri).Select(p => (p.Name, p.Layer, p.At.x - ox, p.At.y - oy)).ToList(),
+			copperLayers, shifted,
 			allPads.Where(p => !feedNames.Contains(p.Name)).Select(p => (p.Name, p.Layer, p.At.x - ox, p.At.y - oy))
 				.ToList());
 		// Default: the first (highest priority) feed-like pad
 		if (feedPads.Count > 0)
 		{
 			var best = feedPads.OrderBy(p => p.Pri).First();
-			// Feed index 0 matches the lowest-priority entry, since RegisterFeeds receives the
+			// Feed index 0 matches the entry with the lowest Pri, since RegisterFeeds receives the
 			// pads already sorted by Pri.
 			result.PlaceFeed(0, warnings);
 			// Only pads tied at the best priority count as competing candidates.
 			var dup = feedPads.Where(p => p.Pri == best.Pri)
-				.Select(p => p.Net).Distinct().ToList();
+				.Select(p => p.Name).Distinct().ToList();
 			if (dup.Count > 1)
 				warnings.Add($"Several feed-like pads ({string.Join(", ", dup)}); the first one is used");
 		}
@@ -338,13 +338,13 @@ public static class KiCadBoardImporter
 		return result;
 
 		// Expands layer atoms (*.Cu, F&B.Cu) into concrete copper names.
-		IEnumerable<string> ApLayers(IEnumerable<string> names) => names.SelectMany(l =>
+		IEnumerable<string> ExpandLayers(IEnumerable<string> names) => names.SelectMany(l =>
 			l == "*.Cu" ? copperLayers :
 			l == "F&B.Cu" ? ["F.Cu", "B.Cu"] :
 			copperSet.Contains(l) ? [l] : []).Distinct();
 
 		// Net name: (net_name "x"), (net 3 "x") or (net 3) looked up in the net table
-		string? ApiName(SExpr item)
+		string? NetName(SExpr item)
 		{
 			var netName = item["net_name"]?.S(1);
 			if (netName == null && item["net"] is { } ne)
@@ -418,9 +418,9 @@ public static class KiCadBoardImporter
 				return;
 			}
 
-			var padLayers = ApLayers(pad["layers"]?.Atoms ?? []).ToList();
+			var padLayers = ExpandLayers(pad["layers"]?.Atoms ?? []).ToList();
 			if (padLayers.Count == 0) return;
-			var padNet = ApiName(pad);
+			var padNet = NetName(pad);
 			var padPaths = PadShape(pad, shape, w, h, local);
 			bool plated = type == "thru_hole" && dw > 0;
 			foreach (var pl in padLayers)
@@ -442,7 +442,7 @@ public static class KiCadBoardImporter
 				feedPads.Add(($"{padRef}.{number} ({pinFunction})", padLayer, center, 2));
 		}
 
-		PathsD Api(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
+		PathsD Shift(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
 	}
 
 	// --- stackup ---
@@ -527,7 +527,7 @@ public static class KiCadBoardImporter
 		var s = Pt(e, "start", transform);
 		var en = Pt(e, "end", transform);
 		// The file angle is negated because y is flipped, so a clockwise screen angle becomes a
-		// counter-clockwise one here; the mid point is the end rotated about the start by that
+		// counter-clockwise one here; the other end is the end rotated about the start by that
 		// angle.
 		double deg = -(e["angle"]?.D() ?? 0);  // KiCad angles - clockwise (screen); Y_d = −Y
 		double rad = deg * Math.PI / 180;
@@ -535,8 +535,8 @@ public static class KiCadBoardImporter
 		// In the legacy form "start" is the arc centre and "end" a point on it, so en rotated
 		// about s by deg gives the arc's other end. PcbGeometry.Arc receives that pair and the
 		// signed angle.
-		var mid2 = new PointD(s.x + dx * Math.Cos(rad) - dy * Math.Sin(rad), s.y + dx * Math.Sin(rad) + dy * Math.Cos(rad));
-		return PcbGeometry.Arc(en.x, en.y, mid2.x, mid2.y, deg);
+		var otherEnd = new PointD(s.x + dx * Math.Cos(rad) - dy * Math.Sin(rad), s.y + dx * Math.Sin(rad) + dy * Math.Cos(rad));
+		return PcbGeometry.Arc(en.x, en.y, otherEnd.x, otherEnd.y, deg);
 	}
 
 	private static List<PointD> PtsPoints(SExpr? pts, Func<double, double, PointD> transform)

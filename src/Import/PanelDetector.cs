@@ -45,7 +45,7 @@ internal static class PanelDetector
         {
             bool Occupied(double x, double y, double s)
             {
-                var (x0, y0, s0) = PanelDetector.GridKey(x, y, s);
+                var (x0, y0, s0) = GridKey(x, y, s);
                 // The 3x3 search over neighbouring grid cells absorbs rounding to the 0.01 grid.
                 // Size must match exactly.
                 for (long dx = -1; dx <= 1; dx++)
@@ -74,7 +74,7 @@ internal static class PanelDetector
                               : !boxes.Any(b => b.Height >= d.y && b.Height < 0.8 * height);
         }
 
-        (PointD? sx, double? fx) FindPitch(bool horizontal)
+        (PointD? Step, double? Phase) FindPitch(bool horizontal)
         {
             foreach (var z in votes.Where(v => horizontal ? v.Key.Item1 > 0 && Math.Abs(v.Key.Item2) <= MaxSkew * v.Key.Item1
                                                           : v.Key.Item2 > 0 && Math.Abs(v.Key.Item1) <= MaxSkew * v.Key.Item2)
@@ -89,25 +89,25 @@ internal static class PanelDetector
             return (null, null);
         }
 
-        var (sx, fx) = FindPitch(true);
-        var (sy, fy) = FindPitch(false);
-        if (sx is null && sy is null) return null;
-        double? px = sx?.x, py = sy?.y;
+        var (stepX, phaseX) = FindPitch(true);
+        var (stepY, phaseY) = FindPitch(false);
+        if (stepX is null && stepY is null) return null;
+        double? px = stepX?.x, py = stepY?.y;
 
         bool OnLattice((PointD, double) p)
         {
-            if (sx is PointD a && HasNeighbour(p, a.x, a.y)) return true;
-            if (sy is PointD b) return HasNeighbour(p, b.x, b.y);
+            if (stepX is PointD a && HasNeighbour(p, a.x, a.y)) return true;
+            if (stepY is PointD b) return HasNeighbour(p, b.x, b.y);
             return false;
         }
 
         var good = pads.Where(p => OnLattice(p)).ToList();
         // Only pads with a copy at one of the pitches set the copy counts, so stray pads do not
         // inflate them.
-        int iMin = good.Min(p => PanelDetector.CellIndex(p.c.x, fx, px)), iMax = good.Max(p => PanelDetector.CellIndex(p.c.x, fx, px));
-        int jMin = good.Min(p => PanelDetector.CellIndex(p.c.y, fy, py)), jMax = good.Max(p => PanelDetector.CellIndex(p.c.y, fy, py));
-        double? x0 = px is null ? null : fx!.Value + iMin * px.Value, y0 = py is null ? null : fy!.Value + jMin * py.Value;
-        double? x1 = px is null ? null : fx!.Value + (iMin + 1) * px.Value, y1 = py is null ? null : fy!.Value + (jMin + 1) * py.Value;
+        int iMin = good.Min(p => CellIndex(p.c.x, phaseX, px)), iMax = good.Max(p => CellIndex(p.c.x, phaseX, px));
+        int jMin = good.Min(p => CellIndex(p.c.y, phaseY, py)), jMax = good.Max(p => CellIndex(p.c.y, phaseY, py));
+        double? x0 = px is null ? null : phaseX!.Value + iMin * px.Value, y0 = py is null ? null : phaseY!.Value + jMin * py.Value;
+        double? x1 = px is null ? null : phaseX!.Value + (iMin + 1) * px.Value, y1 = py is null ? null : phaseY!.Value + (jMin + 1) * py.Value;
         // An axis with no pitch gets a cell that is effectively unbounded, with a count of 1 and a
         // spacing of 0.
         x0 ??= -1e6; x1 ??= 1e6; y0 ??= -1e6; y1 ??= 1e6;
@@ -145,11 +145,10 @@ internal static class PanelDetector
             double nextStart = i + 1 < merged.Count ? merged[i + 1].a : merged[0].a + pitch;
             if (nextStart - end > best)
             {
-                var gap = nextStart - end;
                 // The midpoint of a wrapped gap can pass the pitch, so it is folded back into [0,
                 // pitch).
                 bestStart = (end + nextStart) / 2 % pitch;
-                best = gap;
+                best = nextStart - end;
             }
         }
         // Gaps under 0.1 are too narrow to place a cell boundary, so the pitch is treated as
