@@ -2,10 +2,13 @@ namespace AntennaCore.Import;
 
 using System.Text.RegularExpressions;
 
+using AntennaCore.Model;
+
 using Clipper2Lib;
 
 using OriginalCircuit.Altium.Models.Pcb;
 using OriginalCircuit.Altium.Serialization.Readers;
+using OriginalCircuit.Eda.Primitives;
 
 /// <summary>Reads an Altium binary board (.PcbDoc) into the app's model: the layer stack, every copper item, vias, holes and the board outline.</summary>
 public static class AltiumBoardImporter
@@ -33,7 +36,7 @@ public static class AltiumBoardImporter
 
     public static ImportResult Import(PcbDocument doc, string name = "Imported board")
     {
-        var project = new AntennaCore.Model.AntennaProject { Name = name, Description = "Imported from an Altium board (copper, vias, holes, outline)" };
+        var project = new AntennaProject { Name = name, Description = "Imported from an Altium board (copper, vias, holes, outline)" };
         // The importer sets its own feed list, so any feeds the new project starts with are
         // removed.
         project.Feeds.Clear();
@@ -72,21 +75,21 @@ public static class AltiumBoardImporter
         project.Stackup.Clear();
         for (var k = 0; k < order.Count; k++)
         {
-            project.Stackup.Add(new AntennaCore.Model.StackLayer { Name = byLayer[order[k]], Kind = AntennaCore.Model.StackKind.Metal });
-            if (k < dielectrics.Count) project.Stackup.Add(new AntennaCore.Model.StackLayer { Name = "Dielectric" + (k + 1), Kind = AntennaCore.Model.StackKind.Dielectric, Thickness = PcbGeometry.Num(Math.Round(dielectrics[k].Thickness, 4)), EpsilonR = PcbGeometry.Num(Math.Round(dielectrics[k].EpsilonR, 4)), LossTangent = "0.02" });
+            project.Stackup.Add(new StackLayer { Name = byLayer[order[k]], Kind = StackKind.Metal });
+            if (k < dielectrics.Count) project.Stackup.Add(new StackLayer { Name = "Dielectric" + (k + 1), Kind = StackKind.Dielectric, Thickness = PcbGeometry.Num(Math.Round(dielectrics[k].Thickness, 4)), EpsilonR = PcbGeometry.Num(Math.Round(dielectrics[k].EpsilonR, 4)), LossTangent = "0.02" });
         }
 
         // ---------------------------------------------------------------- copper
         var items = new List<CopperItem>();
-        var viaCenters = new List<Clipper2Lib.PointD>();
-        var viaInfo = new List<(string Name, Clipper2Lib.PointD Xy, string From, string To, double Diameter)>();
-        var feedCandidates = new List<(string Name, string Layer, Clipper2Lib.PointD Xy, int Rank)>();
+        var viaCenters = new List<PointD>();
+        var viaInfo = new List<(string Name, PointD Xy, string From, string To, double Diameter)>();
+        var feedCandidates = new List<(string Name, string Layer, PointD Xy, int Rank)>();
         int skipped = 0, holesInDielectric = 0;
-        var holes = new Clipper2Lib.PathsD();
+        var holes = new PathsD();
         foreach (var t in doc.Tracks.OfType<PcbTrack>())
         {
             if (t.IsKeepout) continue;
-            Clipper2Lib.PathsD copper = PcbGeometry.Stroke([P(t.Start), P(t.End)], Mm(t.Width), roundEnds: true);
+            PathsD copper = PcbGeometry.Stroke([P(t.Start), P(t.End)], Mm(t.Width), roundEnds: true);
             foreach (var layer in Layers(t.Layer)) items.Add(new CopperItem { Layer = layer, Net = NetName(t.NetIndex), Paths = copper });
             if (!Layers(t.Layer).Any() && IsCopperLayer(t.Layer)) skipped++;
         }
@@ -105,14 +108,14 @@ public static class AltiumBoardImporter
             foreach (var layer in Layers(f.Layer)) items.Add(new CopperItem { Layer = layer, Net = NetName(f.NetIndex), Paths = [rect] });
         }
         // copper regions: outline minus their holes; board cut-outs are collected for the outline
-        var regions = new Clipper2Lib.PathsD();
+        var regions = new PathsD();
         foreach (var r in doc.Regions.OfType<PcbRegion>())
         {
             if (r.IsKeepout || r.Outline.Count < 3) continue;
-            if (r.IsBoardCutout == true) { regions.Add(PcbGeometry.Positive(new Clipper2Lib.PathD(r.Outline.Select(P)))); continue; }
+            if (r.IsBoardCutout == true) { regions.Add(PcbGeometry.Positive(new PathD(r.Outline.Select(P)))); continue; }
             if (r.Kind != PcbRegionKind.Copper) continue;
-            var island = new Clipper2Lib.PathsD { PcbGeometry.Positive(new Clipper2Lib.PathD(r.Outline.Select(P))) };
-            var cut = new Clipper2Lib.PathsD(r.Holes.Where(h => h.Count >= 3).Select(h => PcbGeometry.Positive(new Clipper2Lib.PathD(h.Select(P)))));
+            var island = new PathsD { PcbGeometry.Positive(new PathD(r.Outline.Select(P))) };
+            var cut = new PathsD(r.Holes.Where(h => h.Count >= 3).Select(h => PcbGeometry.Positive(new PathD(h.Select(P)))));
             var copper = cut.Count > 0 ? PcbGeometry.Difference(island, cut) : island;
             foreach (var layer in Layers(r.Layer)) items.Add(new CopperItem { Layer = layer, Net = NetName(r.NetIndex), Paths = copper });
         }
@@ -173,10 +176,10 @@ public static class AltiumBoardImporter
         if (shapeless > 0) warnings.Add($"{shapeless} polygon pour(s) have no solid poured copper in the file (hatched, or not poured): if copper is missing, repour them as solid in Altium (Tools > Polygon Pours > Repour All) and save.");
 
         // ---------------------------------------------------------------- outline
-        var boards = new List<List<Clipper2Lib.PointD>>();
-        var board = new Clipper2Lib.PathsD();
+        var boards = new List<List<PointD>>();
+        var board = new PathsD();
         if (doc.BoardRegions.FirstOrDefault(b => b.Outline.Count >= 3) is { } outline)
-            board = PcbGeometry.Union([PcbGeometry.Positive(new Clipper2Lib.PathD(outline.Outline.Select(P)))]);
+            board = PcbGeometry.Union([PcbGeometry.Positive(new PathD(outline.Outline.Select(P)))]);
         else if (OutlineFromParameters(parameters) is { Count: >= 3 } pr)
             board = PcbGeometry.Union([PcbGeometry.Positive(pr)]);
         // Board cut-outs are removed from the outline only when an outline exists; without one the
@@ -185,28 +188,28 @@ public static class AltiumBoardImporter
         if (board.Count == 0) { board = PcbGeometry.FallbackBoard(boards, items, viaCenters); warnings.Add(board.Count > 0 ? PcbGeometry.FallbackBoardWarning("the board", board) : "No board shape in the file: the dielectric is missing"); }
 
         // ---------------------------------------------------------------- project
-        var perLayer = new Dictionary<string, Clipper2Lib.PathsD>();
+        var perLayer = new Dictionary<string, PathsD>();
         var layerOf = order.Select(l => byLayer[l]).ToList();
         foreach (var l in layerOf)
         {
-            var copper = new Clipper2Lib.PathsD(items.Where(c => c.Layer == l).SelectMany(c => c.Paths));
+            var copper = new PathsD(items.Where(c => c.Layer == l).SelectMany(c => c.Paths));
             if (copper.Count > 0) perLayer[l] = PcbGeometry.Union(copper);
         }
         // Copper is clipped to the board before the origin is taken, so the extents come from the
         // board, or from the copper when there is no board.
         PcbGeometry.ClipToBoard(perLayer, board, warnings);
-        var ext = Clipper2Lib.Clipper.GetBounds(board.Count > 0 ? board : new Clipper2Lib.PathsD(perLayer.Values.SelectMany(p => p)));
+        var ext = Clipper.GetBounds(board.Count > 0 ? board : new PathsD(perLayer.Values.SelectMany(p => p)));
         // Clipper's bounds "top" is the minimum y, so the lower-left corner of the board becomes
         // 0, 0 in the y-up Altium frame.
         double ox = ext.left, oy = ext.top;
         warnings.Add($"Coordinates: x = Altium x − {PcbGeometry.Num(ox)} mm, y = Altium y − {PcbGeometry.Num(oy)} mm (board corner at 0, 0)");
 
         if (board.Count > 0) PcbGeometry.AddShapes(project, "Board", Shift(board), "Board");
-        var shifted = new Dictionary<string, Clipper2Lib.PathsD>();
+        var shifted = new Dictionary<string, PathsD>();
         foreach (var l in layerOf)
             if (perLayer.TryGetValue(l, out var paths)) { shifted[l] = Shift(paths); PcbGeometry.AddShapes(project, l, shifted[l], ShapePrefix(l)); }
         foreach (var (designator, xy, from, to, d) in viaInfo)
-            project.Vias.Add(new AntennaCore.Model.ViaDef { Name = designator, X = PcbGeometry.Num(xy.x - ox), Y = PcbGeometry.Num(xy.y - oy), FromLayer = from, ToLayer = to, Diameter = PcbGeometry.Num(d) });
+            project.Vias.Add(new ViaDef { Name = designator, X = PcbGeometry.Num(xy.x - ox), Y = PcbGeometry.Num(xy.y - oy), FromLayer = from, ToLayer = to, Diameter = PcbGeometry.Num(d) });
         PcbGeometry.DropViasOutside(project, Shift(board), warnings);
         PcbGeometry.AddHoles(project, holes, ox, oy);
 
@@ -221,7 +224,7 @@ public static class AltiumBoardImporter
             if (sameRank.Count > 1) warnings.Add("Several feed-like pads (" + string.Join(", ", sameRank) + "); the first one is used");
         }
         else warnings.Add("No feed pad found (named ANT/RF/FEED, on an AE*/ANT* part, or on an ANT/RF net): add the feed port in 'Feeds & vias'");
-        project.Simulation = new AntennaCore.Model.SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
+        project.Simulation = new SimulationSettings { FineResolution = 0.25, FarFieldGHz = 0 };
         return result;
 
         IEnumerable<string> Layers(int layer)
@@ -246,7 +249,7 @@ public static class AltiumBoardImporter
             return NullIfEmpty((doc.Components[component] as PcbComponent)?.SourceDesignator);
         }
 
-        Clipper2Lib.PathsD Shift(Clipper2Lib.PathsD p) => Clipper2Lib.Clipper.TranslatePaths(p, -ox, -oy);
+        PathsD Shift(PathsD p) => Clipper.TranslatePaths(p, -ox, -oy);
     }
 
     // ------------------------------------------------------------------ stack
@@ -355,31 +358,31 @@ public static class AltiumBoardImporter
         return m.Groups[2].Value.ToLowerInvariant() switch { "mm" => v, "in" => v * 25.4, "um" => v / 1000, _ => v * 0.0254 };
     }
 
-    private static Clipper2Lib.PathD? OutlineFromParameters(IReadOnlyDictionary<string, string> bp)
+    private static PathD? OutlineFromParameters(IReadOnlyDictionary<string, string> bp)
     {
-        var pts = new Clipper2Lib.PathD();
+        var pts = new PathD();
         for (int i = 0; ; i++)
         {
             // Vertices are read in order until either coordinate is missing; an unparsable pair is
             // skipped but does not end the list.
             if (!bp.TryGetValue($"VX{i}", out var xs) || !bp.TryGetValue($"VY{i}", out var ys)) break;
-            if (ParseLength(xs) is { } x && ParseLength(ys) is { } y) pts.Add(new Clipper2Lib.PointD(x, y));
+            if (ParseLength(xs) is { } x && ParseLength(ys) is { } y) pts.Add(new PointD(x, y));
         }
         return pts.Count >= 3 ? pts : null;
     }
 
-    private static Clipper2Lib.PointD P(OriginalCircuit.Eda.Primitives.CoordPoint c) => new(Mm(c.X), Mm(c.Y));
+    private static PointD P(CoordPoint c) => new(Mm(c.X), Mm(c.Y));
     /// <summary>
     /// Rounded to 5 decimals (10 nm) so that coordinates of shared endpoints match exactly before
     /// the geometry is united.
     /// </summary>
-    private static double Mm(OriginalCircuit.Eda.Primitives.Coord c) => Math.Round(c.ToMm(), 5);
+    private static double Mm(Coord c) => Math.Round(c.ToMm(), 5);
 
     private static string? NullIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
     private static bool IsGround(string? net) => net is not null && Regex.IsMatch(net, @"^/?(GND|AGND|DGND|VSS|0V)\b", RegexOptions.IgnoreCase);
 
     /// <summary>A circular arc (CCW from StartAngle, Altium convention) as a polyline.</summary>
-    private static List<Clipper2Lib.PointD> ArcPoints(Clipper2Lib.PointD c, double r, double startDeg, double endDeg)
+    private static List<PointD> ArcPoints(PointD c, double r, double startDeg, double endDeg)
     {
         // A sweep of 0 or a negative span is taken CCW by adding turns, so equal start and end
         // angles give a full circle rather than nothing; anything over one turn is capped at 360.
@@ -389,17 +392,17 @@ public static class AltiumBoardImporter
         // One segment per started 10 degrees, at least two: a 90° arc gives 9 segments and 10
         // points, a 5° arc still gives 2 segments.
         int n = Math.Max(2, (int)Math.Ceiling(sweep / 10.0));
-        var pts = new List<Clipper2Lib.PointD>(n + 1);
+        var pts = new List<PointD>(n + 1);
         for (int i = 0; i <= n; i++)
         {
             double t = (startDeg + sweep * i / n) * Math.PI / 180;
-            pts.Add(new Clipper2Lib.PointD(c.x + r * Math.Cos(t), c.y + r * Math.Sin(t)));
+            pts.Add(new PointD(c.x + r * Math.Cos(t), c.y + r * Math.Sin(t)));
         }
         return pts;
     }
 
     /// <summary>A pad's copper on one layer at its position and rotation; the hole is not cut out.</summary>
-    private static Clipper2Lib.PathsD PadCopper(Clipper2Lib.PointD at, OriginalCircuit.Eda.Primitives.CoordPoint size, PadShape shape, double rotationDeg, int cornerPercent)
+    private static PathsD PadCopper(PointD at, CoordPoint size, PadShape shape, double rotationDeg, int cornerPercent)
     {
         double w = Mm(size.X), h = Mm(size.Y);
         if (w <= 0 || h <= 0) return [];
@@ -411,10 +414,10 @@ public static class AltiumBoardImporter
             _ => RoundedRect(w, h, Math.Min(w, h) / 2),         // round and all other shapes
         };
         double t = rotationDeg * Math.PI / 180, cs = Math.Cos(t), sn = Math.Sin(t);
-        return [new Clipper2Lib.PathD(local.Select(p => new Clipper2Lib.PointD(at.x + p.x * cs - p.y * sn, at.y + p.x * sn + p.y * cs)))];
+        return [new PathD(local.Select(p => new PointD(at.x + p.x * cs - p.y * sn, at.y + p.x * sn + p.y * cs)))];
     }
 
-    private static Clipper2Lib.PathD Octagon(double w, double h)
+    private static PathD Octagon(double w, double h)
     {
         // Each corner is chamfered by a quarter of the shorter side; a 2 × 1 mm pad gets 0.25 mm
         // chamfers.
@@ -422,26 +425,26 @@ public static class AltiumBoardImporter
         double hw = w / 2, hh = h / 2;
         return
         [
-            new Clipper2Lib.PointD(-hw + chamfer, -hh), new Clipper2Lib.PointD(hw - chamfer, -hh),
-            new Clipper2Lib.PointD(hw, -hh + chamfer), new Clipper2Lib.PointD(hw, hh - chamfer),
-            new Clipper2Lib.PointD(hw - chamfer, hh), new Clipper2Lib.PointD(-hw + chamfer, hh),
-            new Clipper2Lib.PointD(-hw, hh - chamfer), new Clipper2Lib.PointD(-hw, -hh + chamfer),
+            new PointD(-hw + chamfer, -hh), new PointD(hw - chamfer, -hh),
+            new PointD(hw, -hh + chamfer), new PointD(hw, hh - chamfer),
+            new PointD(hw - chamfer, hh), new PointD(-hw + chamfer, hh),
+            new PointD(-hw, hh - chamfer), new PointD(-hw, -hh + chamfer),
         ];
     }
 
-    private static Clipper2Lib.PathD RoundedRect(double w, double h, double r)
+    private static PathD RoundedRect(double w, double h, double r)
     {
         // A zero radius would repeat each corner point seven times, so a plain rectangle is
         // returned instead.
         if (r <= 1e-9) return PcbGeometry.Rect(0, 0, w, h, 0);
         double hw = w / 2 - r, hh = h / 2 - r;
-        var pts = new Clipper2Lib.PathD();
+        var pts = new PathD();
         // four corners, CCW (y-up), each a quarter circle
         foreach (var (cx, cy, a0) in new[] { (hw, -hh, -90.0), (hw, hh, 0.0), (-hw, hh, 90.0), (-hw, -hh, 180.0) })
             for (int i = 0; i <= 6; i++)
             {
                 double t = (a0 + 90.0 * i / 6) * Math.PI / 180;
-                pts.Add(new Clipper2Lib.PointD(cx + r * Math.Cos(t), cy + r * Math.Sin(t)));
+                pts.Add(new PointD(cx + r * Math.Cos(t), cy + r * Math.Sin(t)));
             }
         return pts;
     }

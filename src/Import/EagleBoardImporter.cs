@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Clipper2Lib;
 using AntennaCore.Model;
@@ -37,7 +38,7 @@ public static class EagleBoardImporter
         string LayerName(int n) => n == 16 ? "Bottom" : n == 1 ? "Top" : layerNames.GetValueOrDefault(n, $"Route{n}");
 
         var rules = new Rules(board.Element("designrules")?.Elements("param")
-            .ToDictionary(p => (string?)p.Attribute("name")!, p => (string?)p.Attribute("value")!) ?? []);
+            .ToDictionary(p => (string)p.Attribute("name")!, p => (string)p.Attribute("value")!) ?? []);
         var stackLayers = ParseLayerSetup(rules.Raw("layerSetup"));
         if (stackLayers.Count < 2)
         {
@@ -134,7 +135,7 @@ public static class EagleBoardImporter
                 string pad = (string)s.Attribute("name")!;
                 string? net = netOf.GetValueOrDefault((elName, pad));
                 copper.Add(new CopperItem { Layer = LayerName(layer), Net = net,
-                        Paths = [.. new PathsD { new PathD([.. path.Select(q => T(q.x, q.y))]) }] });
+                        Paths = [new PathD([.. path.Select(q => T(q.x, q.y))])] });
                 if (IsFeedPadName(pad))
                     contacts.Add(($"{elName}.{pad}", LayerName(layer), cen));
             }
@@ -191,7 +192,7 @@ public static class EagleBoardImporter
                 if (!stackLayers.Contains(layer)) { if (layer <= 16) skipped++; continue; }
                 var path = WirePath(w, Identity);
                 copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName,
-                    Paths = [.. Stroke(path, D(w, "width"), (string?)w.Attribute("cap") != "flat")] });
+                    Paths = Stroke(path, D(w, "width"), (string?)w.Attribute("cap") != "flat") });
             }
             // polygons are collected and cut against everything else below
             foreach (var p in n.Elements("polygon"))
@@ -216,7 +217,7 @@ public static class EagleBoardImporter
                     double dia = v.Attribute("diameter") is { Value: var d } && double.Parse(d, CultureInfo.InvariantCulture) > 0
                         ? double.Parse(d, CultureInfo.InvariantCulture)
                         : drill + 2 * rules.Restring(outer ? "ViaOuter" : "ViaInner", drill);
-                    copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName, Paths = [.. new PathsD { Circle(D(v, "x"), D(v, "y"), dia / 2) }] });
+                    copper.Add(new CopperItem { Layer = LayerName(layer), Net = netName, Paths = [Circle(D(v, "x"), D(v, "y"), dia / 2)] });
                 }
                 project.Vias.Add(new ViaDef
                 {
@@ -338,14 +339,14 @@ public static class EagleBoardImporter
                 case "wire":
                     var pw = WirePath(c, t);
                     if (dimension) outline.Add(pw);
-                    else copper.Add(new CopperItem { Layer = name!, Paths = [.. Stroke(pw, D(c, "width"), (string?)c.Attribute("cap") != "flat")] });
+                    else copper.Add(new CopperItem { Layer = name!, Paths = Stroke(pw, D(c, "width"), (string?)c.Attribute("cap") != "flat") });
                     break;
                 case "polygon":
                     var pp = PolygonPath(c, t);
                     // An outline polygon is closed by repeating its first point, so that the
                     // chaining step sees a closed chain.
                     if (dimension) outline.Add([.. pp, pp[0]]);
-                    else copper.Add(new CopperItem { Layer = name!, Paths = [.. new PathsD { pp }] });
+                    else copper.Add(new CopperItem { Layer = name!, Paths = [pp] });
                     break;
                 case "rectangle":
                     var r = Rect((D(c, "x1") + D(c, "x2")) / 2, (D(c, "y1") + D(c, "y2")) / 2,
@@ -353,7 +354,7 @@ public static class EagleBoardImporter
                                  ParseRot((string?)c.Attribute("rot")).Angle);
                     var pr = new PathD([.. r.Select(q => t(q.x, q.y))]);
                     if (dimension) outline.Add([.. pr, pr[0]]);
-                    else copper.Add(new CopperItem { Layer = name!, Paths = [.. new PathsD { pr }] });
+                    else copper.Add(new CopperItem { Layer = name!, Paths = [pr] });
                     break;
                 case "circle":
                     var ct = t(D(c, "x"), D(c, "y"));
@@ -417,7 +418,7 @@ public static class EagleBoardImporter
         if (string.IsNullOrEmpty(rot)) return (false, 0);
         // An optional leading S, an optional M for mirror, then R and the angle. Any other form
         // reads as unrotated and unmirrored.
-        var m = System.Text.RegularExpressions.Regex.Match(rot, @"^S?(M?)R(-?[\d.]+)$");
+        var m = Regex.Match(rot, @"^S?(M?)R(-?[\d.]+)$");
         return m.Success ? (m.Groups[1].Value == "M",
                             double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)) : (false, 0);
     }
@@ -428,9 +429,9 @@ public static class EagleBoardImporter
         if (string.IsNullOrWhiteSpace(setup)) return [];
         // Strips the "[n:" and ":n]" markers so that only the layer numbers are left as digit
         // runs. Numbers outside 1-16 and repeats are then dropped.
-        var stripped = System.Text.RegularExpressions.Regex.Replace(setup, @"\[\d+:|:\d+\]", "");
+        var stripped = Regex.Replace(setup, @"\[\d+:|:\d+\]", "");
         var result = new List<int>();
-        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(stripped, @"\d+"))
+        foreach (Match m in Regex.Matches(stripped, @"\d+"))
         {
             int v = int.Parse(m.Value, CultureInfo.InvariantCulture);
             if (v is >= 1 and <= 16 && !result.Contains(v)) result.Add(v);
@@ -445,8 +446,8 @@ public static class EagleBoardImporter
     /// </summary>
     internal static double? ParseLength(string s)
     {
-        var m = System.Text.RegularExpressions.Regex.Match(s.Trim(),
-            @"^([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)\s*(mm|mil|in|inch|mic|um)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var m = Regex.Match(s.Trim(),
+            @"^([-+]?\d*\.?\d+(?:[eE][-+]?\d+)?)\s*(mm|mil|in|inch|mic|um)?$", RegexOptions.IgnoreCase);
         if (!m.Success) return null;
         double v = double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
         return m.Groups[2].Value.ToLowerInvariant() switch

@@ -72,7 +72,7 @@ public static class GerberBoardImporter
         // Read every copper layer once, in parallel.
         var images = new GerberImage[copperFiles.Count];
         // Each task writes only its own slot of images, so no locking is needed.
-        System.Threading.Tasks.Parallel.For(0, copperFiles.Count,
+        Parallel.For(0, copperFiles.Count,
             i => images[i] = GerberReader.Read(copperFiles[i].Text, true));
         var copper = new Dictionary<string, PathsD> (); // layer → copper (Gerber coordinates)
         for (int i = 0; i < copperFiles.Count; i++)
@@ -92,8 +92,8 @@ public static class GerberBoardImporter
         {
             var platedFile = f.Role == GerberRole.PlatedDrill;
             // FileFunction is "Plated,from,to" / "NonPlated,from,to" (1 = topmost copper); board layers are Top…Bottom.
-            var fn = f.Function == null ? System.Text.RegularExpressions.Match.Empty
-                : System.Text.RegularExpressions.Regex.Match(f.Function, @"^(?:Non)?Plated,(\d+),(\d+)");
+            var fn = f.Function == null ? Match.Empty
+                : Regex.Match(f.Function, @"^(?:Non)?Plated,(\d+),(\d+)");
             // Without a FileFunction span, a hole runs from Top to Bottom.
             int from = 0, to = count - 1;
             if (fn.Success)

@@ -126,7 +126,7 @@ internal sealed class GerberJob
             var sumH = middle.Sum(l => l.Thickness / l.Er);
             // Df weights each layer by h/er. With Df 0.02 and 0.01 on the layers above, (0.001 +
             // 0.0005) / 0.1 = 0.015. One missing loss tangent makes the whole gap's Df null.
-            result.Add((middle.Sum(l => l.Thickness), t / sumH, middle.All(l => l.LossTangent is not null) ? middle.Sum(l => l.Thickness * l.LossTangent!.Value / l.Er) / sumH : null, middle.All(l => l.Given)));
+            result.Add((t, t / sumH, middle.All(l => l.LossTangent is not null) ? middle.Sum(l => l.Thickness * l.LossTangent!.Value / l.Er) / sumH : null, middle.All(l => l.Given)));
         }
 
         return result;

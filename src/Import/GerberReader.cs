@@ -168,8 +168,7 @@ internal static class GerberReader
             if (!m.Success) { Warn($"Unreadable coordinate format '{cmd}'"); return; }
             _trailingOmitted = m.Groups[1].Value == "T";
             _incremental = m.Groups[2].Value == "I";
-            int xb = D(3), xd = D(4), yb = D(5), yd = D(6);
-            _xInt = xb; _xDec = xd; _yInt = yb; _yDec = yd;
+            _xInt = D(3); _xDec = D(4); _yInt = D(5); _yDec = D(6);
         }
 
         private static void Attribute(Dictionary<string, string> into, string cmd)
@@ -326,7 +325,7 @@ internal static class GerberReader
                 // expressions are resolved as the primitive is read: a variable may be reassigned
                 // between two primitives and the one before must keep its value
                 double[] a = f.Skip(1).Select(s => Eval(s, vars)).ToArray();
-                double M(int k) => AM(k, ref a) * _unit;
+                double M(int k) => AM(k, a) * _unit;
                 PathsD prim;
                 bool union;                         // the primitive is added rather than cut out
                 switch (code)
@@ -334,43 +333,43 @@ internal static class GerberReader
                     case 1:                                                    // circle: exposure, diameter, centre, angle
                     {
                         prim = M(1) <= 0 ? [] : [PcbGeometry.Circle(M(2), M(3), M(1) / 2, Segments(M(1) / 2))];
-                        prim = Rotate(prim, AM(4, ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate(prim, AM(4, a));
+                        union = AM(0, a) != 0;
                         break;
                     }
                     case 2: case 20:                                           // vector line: exposure, width, start, end, angle
-                        prim = Rotate(LineRect(new PointD(M(2), M(3)), new PointD(M(4), M(5)), M(1)), AM(6, ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate(LineRect(new PointD(M(2), M(3)), new PointD(M(4), M(5)), M(1)), AM(6, a));
+                        union = AM(0, a) != 0;
                         break;
                     case 21:                                                   // centred rectangle
-                        prim = Rotate([PcbGeometry.Rect(M(3), M(4), M(1), M(2), 0)], AM(5, ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate([PcbGeometry.Rect(M(3), M(4), M(1), M(2), 0)], AM(5, a));
+                        union = AM(0, a) != 0;
                         break;
                     case 22:                                                   // lower-left rectangle
-                        prim = Rotate([PcbGeometry.Rect(M(3) + M(1) / 2, M(4) + M(2) / 2, M(1), M(2), 0)], AM(5, ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate([PcbGeometry.Rect(M(3) + M(1) / 2, M(4) + M(2) / 2, M(1), M(2), 0)], AM(5, a));
+                        union = AM(0, a) != 0;
                         break;
                     case 4:                                                    // outline
                     {
-                        int pts = (int)Math.Round(AM(1, ref a));
+                        int pts = (int)Math.Round(AM(1, a));
                         PathD o = new();
                         for (int i = 0; i <= pts; i++) o.Add(new PointD(M(2 + 2 * i), M(3 + 2 * i)));
                         if (o.Count > 1 && Math.Abs(o[0].x - o[^1].x) < 1e-9 && Math.Abs(o[0].y - o[^1].y) < 1e-9) o.RemoveAt(o.Count - 1);
                         prim = o.Count < 3 ? [] : [PcbGeometry.Positive(o)];
-                        prim = Rotate(prim, AM(2 + 2 * (pts + 1), ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate(prim, AM(2 + 2 * (pts + 1), a));
+                        union = AM(0, a) != 0;
                         break;
                     }
                     case 5:                                                    // regular polygon
-                        prim = Rotate([RegularPolygon(M(2), M(3), M(4), Math.Max(3, (int)Math.Round(AM(1, ref a))), 0)], AM(5, ref a));
-                        union = AM(0, ref a) != 0;
+                        prim = Rotate([RegularPolygon(M(2), M(3), M(4), Math.Max(3, (int)Math.Round(AM(1, a))), 0)], AM(5, a));
+                        union = AM(0, a) != 0;
                         break;
                     case 6:                                                    // moire: always added
-                        prim = Rotate(Moire(M(0), M(1), M(2), M(3), M(4), (int)Math.Round(AM(5, ref a)), M(6), M(7)), AM(8, ref a));
+                        prim = Rotate(Moire(M(0), M(1), M(2), M(3), M(4), (int)Math.Round(AM(5, a)), M(6), M(7)), AM(8, a));
                         union = true;
                         break;
                     case 7:                                                    // thermal: always added
-                        prim = Rotate(Thermal(M(0), M(1), M(2), M(3), M(4)), AM(5, ref a));
+                        prim = Rotate(Thermal(M(0), M(1), M(2), M(3), M(4)), AM(5, a));
                         union = true;
                         break;
                     default:
@@ -384,7 +383,7 @@ internal static class GerberReader
         }
 
         /// <summary>A macro primitive's k-th modifier, 0 when it is missing.</summary>
-        private static double AM(int k, ref double[] args) => k < args.Length ? args[k] : 0;
+        private static double AM(int k, double[] args) => k < args.Length ? args[k] : 0;
 
         private static PathsD LineRect(PointD a, PointD b, double width)
         {
@@ -715,7 +714,7 @@ internal static class GerberReader
         // regions (G36 ... G37)
         private void CloseContour()
         {
-            if (_contour is { Count: >= 3 } raw)
+            if (_contour is { Count: >= 3 })
             {
                 PathD ring = new(_contour);
                 if (Near(ring[0], ring[^1])) ring.RemoveAt(ring.Count - 1);     // open: the ring closes itself

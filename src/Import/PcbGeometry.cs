@@ -268,7 +268,7 @@ internal static class PcbGeometry {
             // Lost area is measured per layer from absolute net areas, so it sums over all layers;
             // the warning only appears above 0.01 mm².
             lost += Math.Abs(Clipper.Area(copper[layer])) - Math.Abs(Clipper.Area(clipped));
-            if (clipped.Count > 0) copper[layer] = clipped; else copper!.Remove(layer);
+            if (clipped.Count > 0) copper[layer] = clipped; else copper.Remove(layer);
         }
         if (lost > 0.01) warn.Add($"{lost:0.##} mm² of copper outside the board outline was left out");
     }
@@ -366,7 +366,7 @@ internal static class PcbGeometry {
         result.PlaceFeed = (i, warn) => {
             // Clearing first keeps the project to a single feed when the placer is called again
             // with another choice.
-            result!.Project.Feeds.Clear();   // at most one feed per project; re-placing replaces
+            result.Project.Feeds.Clear();   // at most one feed per project; re-placing replaces
             var c = all[i];
             return AddFeedAtPad(result.Project, c.Name, c.Layer, c.X, c.Y, metalOrder, copper, warn);
         };
