@@ -95,7 +95,7 @@ public class SimulationSettings
         }
 
         // Capture the user's setup first.
-        this.AccurateSettings = AccuracySettings.From(this);
+        AccurateSettings = AccuracySettings.From(this);
         // Example: the default 0.25 becomes 0.4, and MinResolution 0.05 becomes 0.1.
         FineResolution = Math.Round(FineResolution * 1.6, 3);
         MinResolution = Math.Round(MinResolution * 2, 3);

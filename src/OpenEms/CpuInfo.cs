@@ -17,13 +17,13 @@ public static class CpuInfo
     {
         // Used both when detection fails and when it yields zero or less.
         int fallback = Math.Max(1, Environment.ProcessorCount / 2);
-        long? kind = OperatingSystem.IsWindows() ? CountWindows()
+        long? cores = OperatingSystem.IsWindows() ? CountWindows()
             : OperatingSystem.IsLinux() ? CountLinux("/sys/devices/system/cpu", ReadText("/sys/devices/cpu_core/cpus"))
             : OperatingSystem.IsMacOS() ? CountMac()
-            : (long?)null;
+            : null;
         // Caps the detected count at the logical processor count, so a bad core count can never
         // ask for more threads than the machine schedules.
-        return kind is > 0 ? (int)Math.Min(kind.Value, Environment.ProcessorCount) : fallback;
+        return cores is > 0 ? (int)Math.Min(cores.Value, Environment.ProcessorCount) : fallback;
     }
 
     // --- Windows ---

@@ -32,20 +32,20 @@ public static class MeshGenerator
 
         // Fine in-plane cell: wavelength/20 in the densest dielectric, at most
         // sim.FineResolution.
-        double ldo = lambda0 / (20.0 * System.Math.Sqrt(System.Math.Max(1.0, model.MaxEpsilonR)));
-        // Example: eps_r 4.4 at 10 GHz gives ldo ≈ 29.98 / (20·2.098) ≈ 0.714 mm. Values of eps_r
-        // below 1 are treated as 1.
-        double fine = System.Math.Min(sim.FineResolution, ldo);
+        double dielectricCell = lambda0 / (20.0 * Math.Sqrt(Math.Max(1.0, model.MaxEpsilonR)));
+        // Example: eps_r 4.4 at 10 GHz gives dielectricCell ≈ 29.98 / (20·2.098) ≈ 0.714 mm.
+        // Values of eps_r below 1 are treated as 1.
+        double fine = Math.Min(sim.FineResolution, dielectricCell);
         // Vertical minimum: at most half the fine cell.
-        double vertMin = System.Math.Min(sim.MinResolution, fine / 2.0);
+        double vertMin = Math.Min(sim.MinResolution, fine / 2.0);
         // Ratio is forced into [1.05, 2.0]. Below that, GradedFill would need very many cells;
         // above it, SmoothRatios would have to split heavily.
-        double ratio = System.Math.Clamp(sim.GradingRatio, 1.05, 2.0);
+        double ratio = Math.Clamp(sim.GradingRatio, 1.05, 2.0);
 
         var board = model.SimulationBounds() ?? new Bounds(-1, -1, 1, 1);
         // The fine zone is the feed, via and small-metal cluster, not the board-wide
         // planes. Falls back to the whole-metal extent, then to the board.
-        var fine_box = FineRegion(model, fine, 2.0 * ldo) ?? model.MetalBounds() ?? board;
+        var fineBox = FineRegion(model, fine, 2.0 * dielectricCell) ?? model.MetalBounds() ?? board;
 
         // Air margin: sim.AirMargin if set, otherwise AutoAirWavelengths (default 0.5)
         // wavelengths at the mid frequency, with a 20 mm floor.
@@ -53,7 +53,7 @@ public static class MeshGenerator
         double airWavelengths = sim.AutoAirWavelengths > 0 ? sim.AutoAirWavelengths : SimulationSettings.DefaultAutoAirWavelengths;
         // Example: 1–3 GHz gives lambda0Mid ≈ 149.9 mm, so the default margin is ≈ 75 mm. The 20
         // mm floor only matters above ≈ 7.5 GHz.
-        double margin = sim.AirMargin > 0 ? sim.AirMargin : System.Math.Max(20.0, lambda0Mid * airWavelengths);
+        double margin = sim.AirMargin > 0 ? sim.AirMargin : Math.Max(20.0, lambda0Mid * airWavelengths);
 
         // ---------------- x / y lines ------------------------------------
         var xFixed = new List<(double v, bool fine)>();
@@ -90,12 +90,12 @@ public static class MeshGenerator
                 var c = s.Polygon[(i + 1) % s.Polygon.Count];
                 // Zero-length edges are skipped; otherwise they would register as both vertical
                 // and horizontal.
-                if (System.Math.Abs(a.X - c.X) + System.Math.Abs(a.Y - c.Y) < 1e-9) continue;
-                if (System.Math.Abs(a.X - c.X) < 1e-9)
+                if (Math.Abs(a.X - c.X) + Math.Abs(a.Y - c.Y) < 1e-9) continue;
+                if (Math.Abs(a.X - c.X) < 1e-9)
                 {
                     xFixed.Add((a.X, false));
                 }
-                else if (System.Math.Abs(a.Y - c.Y) < 1e-9)
+                else if (Math.Abs(a.Y - c.Y) < 1e-9)
                 {
                     yFixed.Add((a.Y, false));
                 }
@@ -131,7 +131,7 @@ public static class MeshGenerator
         {
             // Non-dielectric volumes get the free-space cap.
             double cap = vol.Material == VolumeMaterial.Dielectric
-                ? lambda0 / (20.0 * System.Math.Sqrt(System.Math.Max(1.0, vol.EpsilonR)))
+                ? lambda0 / (20.0 * Math.Sqrt(Math.Max(1.0, vol.EpsilonR)))
                 : cellPerWave;
             foreach (var b in vol.Boxes)
             {
@@ -156,21 +156,16 @@ public static class MeshGenerator
         var boardOutline = model.On("Board").Select(s => s.Bounds)
             .Aggregate((Bounds?)null, (acc, box) => acc == null ? box : acc.Union(box)) ?? board;
 
-        double xLoPlane = fine_box.MinX;
-        double xHiPlane = fine_box.MaxX;
-        double yLoPlane = fine_box.MinY;
-        double yHiPlane = fine_box.MaxY;
-
-        double[] dx = BuildAxis(xFixed, xLoPlane, xHiPlane, fine, minRes: vertMin, coarse: cellPerWave, ratio,
-            [(boardOutline.MinX, boardOutline.MaxX, ldo), .. xBoxCaps]);
-        double[] dy = BuildAxis(yFixed, yLoPlane, yHiPlane, fine, minRes: vertMin, coarse: cellPerWave, ratio,
-            [(boardOutline.MinY, boardOutline.MaxY, ldo), .. yBoxCaps]);
+        double[] xLines = BuildAxis(xFixed, fineBox.MinX, fineBox.MaxX, fine, minRes: vertMin, coarse: cellPerWave, ratio,
+            [(boardOutline.MinX, boardOutline.MaxX, dielectricCell), .. xBoxCaps]);
+        double[] yLines = BuildAxis(yFixed, fineBox.MinY, fineBox.MaxY, fine, minRes: vertMin, coarse: cellPerWave, ratio,
+            [(boardOutline.MinY, boardOutline.MaxY, dielectricCell), .. yBoxCaps]);
 
         // ---------------- z lines ------------------------------------------
         // Each dielectric layer is split into SubstrateCells cells, scaled by its
         // thickness against the thickest layer; metal layers, volume box faces and
         // the air margin add fixed lines.
-        double hMin = model.DielectricLayers.Where(l => l.Thickness > 0).Select(l => l.Thickness).DefaultIfEmpty(model.TotalThickness).Max();
+        double thickest = model.DielectricLayers.Where(l => l.Thickness > 0).Select(l => l.Thickness).DefaultIfEmpty(model.TotalThickness).Max();
         var zFixed = new List<(double v, bool fine)>();
         double minDz = double.MaxValue;
         double maxDz = 0;
@@ -179,7 +174,7 @@ public static class MeshGenerator
         {
             // Layers are scaled against the thickest positive layer, with at least 2 cells each.
             // Example: SubstrateCells 4 with layers of 1.6 and 0.4 gives 4 and 2 cells.
-            int n = Math.Max(2, (int)Math.Round(Math.Max(2, sim.SubstrateCells) * l.Thickness / hMin));
+            int n = Math.Max(2, (int)Math.Round(Math.Max(2, sim.SubstrateCells) * l.Thickness / thickest));
             for (int i = 0; i <= n; i++) zFixed.Add((l.ZBottom + l.Thickness * i / n, true));
             maxDz = Math.Max(maxDz, l.Thickness / n);
             minDz = Math.Min(minDz, l.Thickness / n);
@@ -198,15 +193,15 @@ public static class MeshGenerator
             zFixed.Add((b.MinZ, true));
             zFixed.Add((b.MaxZ, true));
         }
-        var (az0, az1) = model.ZRange();
-        zFixed.Add((az0 - margin, true)); zFixed.Add((az1 + margin, true));
+        var (zMin, zMax) = model.ZRange();
+        zFixed.Add((zMin - margin, true)); zFixed.Add((zMax + margin, true));
 
         // The fine span on z is the stack itself from 0 to TotalThickness, and layer lines there
         // are subdivided at maxDz. minRes is at most half the thinnest layer cell, so Merge cannot
         // collapse layer subdivisions.
-        var dz = BuildAxis(zFixed, 0.0, model.TotalThickness, maxDz, minRes: Math.Min(vertMin, minDz / 2.0), coarse: cellPerWave, ratio, zFixedCap);
+        var zLines = BuildAxis(zFixed, 0.0, model.TotalThickness, maxDz, minRes: Math.Min(vertMin, minDz / 2.0), coarse: cellPerWave, ratio, zFixedCap);
 
-        return new Mesh { X = dx, Y = dy, Z = dz };
+        return new Mesh { X = xLines, Y = yLines, Z = zLines };
     }
 
     /// <summary>
@@ -219,12 +214,11 @@ public static class MeshGenerator
         double fineMin, double fineMax, double fine, double minRes, double coarse, double ratio,
         IReadOnlyList<(double a, double b, double cap)>? dielectrics = null)
     {
-        var coarseRef = coarse;
         // A cap applies only when the whole stretch lies inside that entry's span. A stretch
         // crossing a material boundary keeps the looser cap.
-        double Vk(double a, double b)
+        double CapOf(double a, double b)
         {
-            double coarseNow = coarseRef;
+            double coarseNow = coarse;
             if (dielectrics != null)
             {
                 foreach (var (lo, hi, cap) in dielectrics)
@@ -255,11 +249,11 @@ public static class MeshGenerator
             else
             {
                 // Graded fill, capped by the largest cell this stretch's materials allow.
-                double maxDl = Vk(a, b);
+                double maxDl = CapOf(a, b);
                 // i-1 or i+1 may fall off the ends of the axis. NeighbourSize then falls back to
                 // the cap over the whole axis.
-                double dl = NeighbourSize(lines, i - 1, fineMin, fineMax, fine, Vk);
-                double dr = NeighbourSize(lines, i + 1, fineMin, fineMax, fine, Vk);
+                double dl = NeighbourSize(lines, i - 1, fineMin, fineMax, fine, CapOf);
+                double dr = NeighbourSize(lines, i + 1, fineMin, fineMax, fine, CapOf);
                 result.AddRange(GradedFill(a, b, dl, dr, maxDl, ratio));
             }
             result.Add(b);
@@ -351,7 +345,7 @@ public static class MeshGenerator
     /// cell inside the fine zone and by <paramref name="cap"/> elsewhere. A missing
     /// neighbour yields the cap over the whole axis.</summary>
     private static double NeighbourSize(List<double> lines, int i, double fineMin, double fineMax, double fine,
-        System.Func<double, double, double> cap)
+        Func<double, double, double> cap)
     {
         // With no neighbour, the cap is taken over the full axis extent. Only caps whose span
         // covers the entire axis can lower it.

@@ -66,7 +66,7 @@ public static class OpenEmsModelWriter
                     // linear polygon of the layer's thickness, starting at its bottom.
                     if (shape.IsAxisRect)
                     {
-                        var bounds = shape.Bounds!;
+                        var bounds = shape.Bounds;
                         primitives.Add(Box(0, bounds.MinX, bounds.MinY, dielectric.ZBottom, bounds.MaxX, bounds.MaxY, dielectric.ZTop));
                     }
                     else
@@ -92,7 +92,7 @@ public static class OpenEmsModelWriter
             {
                 if (shape.IsAxisRect)
                 {
-                    var bounds = shape.Bounds!;
+                    var bounds = shape.Bounds;
                     // A box of zero height in z makes an infinitely thin sheet at the layer
                     // elevation.
                     primitives.Add(Box(10, bounds.MinX, bounds.MinY, layer.Z, bounds.MaxX, bounds.MaxY, layer.Z));
@@ -198,7 +198,7 @@ public static class OpenEmsModelWriter
             new XAttribute("CoordSystem", 0),
             properties, grid);
 
-        var sim0 = new XElement("FDTD",
+        var fdtd = new XElement("FDTD",
             new XAttribute("NumberOfTimesteps", sim.MaxTimesteps),
             new XAttribute("endCriteria", F(Math.Pow(10.0, sim.EndCriteriaDb / 10.0))),
             new XAttribute("f_max", F(f0 + fc)),
@@ -206,7 +206,7 @@ public static class OpenEmsModelWriter
             BoundaryElement(sim.Boundary));
 
         return new XDocument(new XDeclaration("1.0", "UTF-8", "yes"),
-            new XElement("openEMS", sim0, structure));
+            new XElement("openEMS", fdtd, structure));
     }
 
     /// <summary>Grid lines between the near-field dump box and the domain boundary.</summary>
@@ -388,7 +388,7 @@ public static class OpenEmsModelWriter
             new XElement("P1", new XAttribute("X", F(x1)), new XAttribute("Y", F(y1)), new XAttribute("Z", F(z1))),
             new XElement("P2", new XAttribute("X", F(x2)), new XAttribute("Y", F(y2)), new XAttribute("Z", F(z2))));
 
-    private static XElement Polygon(int priority, System.Collections.Generic.IReadOnlyList<Point2> pts, double z)
+    private static XElement Polygon(int priority, IReadOnlyList<Point2> pts, double z)
     {
         var polygon = new XElement("Polygon", new XAttribute("Priority", priority), new XAttribute("NormDir", 2), new XAttribute("Elevation", F(z)), new XAttribute("QtyVertices", pts.Count));
         foreach (var p in pts)
@@ -396,7 +396,7 @@ public static class OpenEmsModelWriter
         return polygon;
     }
 
-    private static XElement LinPoly(int priority, System.Collections.Generic.IReadOnlyList<Point2> pts, double z, double length)
+    private static XElement LinPoly(int priority, IReadOnlyList<Point2> pts, double z, double length)
     {
         var poly = new XElement("LinPoly", new XAttribute("Priority", priority), new XAttribute("NormDir", 2), new XAttribute("Elevation", F(z)), new XAttribute("Length", F(length)), new XAttribute("QtyVertices", pts.Count));
         foreach (var p in pts)

@@ -49,8 +49,8 @@ public class OpenEmsRunner
             else
             {
                 // SIGSTOP / SIGCONT; the signal numbers differ between macOS and Linux.
-                var nice = OperatingSystem.IsMacOS() ? (paused ? 17 : 19) : (paused ? 19 : 18);
-                if (kill(p.Id, nice) != 0)
+                var signal = OperatingSystem.IsMacOS() ? (paused ? 17 : 19) : (paused ? 19 : 18);
+                if (kill(p.Id, signal) != 0)
                 {
                     return false;
                 }

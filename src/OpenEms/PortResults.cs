@@ -58,11 +58,11 @@ public class PortResults
         var freqs = Enumerable.Range(0, points)
             .Select(k => points == 1 ? fStart : fStart + (fStop - fStart) * k / (points - 1))
             .ToArray();
-        var vf = Dft(tv, v, freqs);
-        var now = Dft(ti, i, freqs);
+        var voltage = Dft(tv, v, freqs);
+        var current = Dft(ti, i, freqs);
         var zin = new Complex[freqs.Length];
         for (var k = 0; k < freqs.Length; k++)
-            zin[k] = vf[k] / now[k];
+            zin[k] = voltage[k] / current[k];
         return new PortResults { FrequencyHz = freqs, Zin = zin, Z0 = z0 };
     }
 

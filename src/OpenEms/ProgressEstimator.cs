@@ -98,10 +98,10 @@ public sealed class ProgressEstimator(double endCriteriaDb, long maxTimesteps)
     {
         // The excitation length is checked first; it sets the scale for the progress of the
         // excitation phase.
-        var init = ExcitationRegex.Match(line);
-        if (init.Success)
+        var excitation = ExcitationRegex.Match(line);
+        if (excitation.Success)
         {
-            ExcitationTimesteps = long.Parse(init.Groups[1].Value, CultureInfo.InvariantCulture);
+            ExcitationTimesteps = long.Parse(excitation.Groups[1].Value, CultureInfo.InvariantCulture);
             return true;
         }
         if (line.StartsWith("Create FDTD operator", StringComparison.Ordinal))
@@ -129,7 +129,7 @@ public sealed class ProgressEstimator(double endCriteriaDb, long maxTimesteps)
             SpeedMCellsPerSecond = double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
         DecayDb = double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
         var energy = EnergyRegex.Match(line);
-        if (energy != null && energy.Success)
+        if (energy.Success)
             FieldEnergy = double.Parse(energy.Groups[1].Value, CultureInfo.InvariantCulture);
         // The decay is stored negated, so samples lie below zero as the energy falls.
         _energy.Add((seconds, -DecayDb));
@@ -175,12 +175,12 @@ public sealed class ProgressEstimator(double endCriteriaDb, long maxTimesteps)
             return null;
         var mt = recent.Average(p => p.Seconds);
         var md = recent.Average(p => p.Db);
-        var var = recent.Sum(p => (p.Seconds - mt) * (p.Seconds - mt));
+        var variance = recent.Sum(p => (p.Seconds - mt) * (p.Seconds - mt));
         // All samples at the same time give no slope.
-        if (var <= 0)
+        if (variance <= 0)
             return null;
         // This is the least-squares slope of dB against time, negated so decay is a positive rate.
-        return -(recent.Sum(p => (p.Seconds - mt) * (p.Db - md)) / var);
+        return -(recent.Sum(p => (p.Seconds - mt) * (p.Db - md)) / variance);
     }
 
     public ProgressSnapshot Snapshot(double elapsedSeconds) =>

@@ -98,7 +98,7 @@ public static class SurfaceCurrents
 
         double frequency = 0;
         // The feed voltage amplitude, at the same frequency, normalises every layer to one volt at the feed.
-        double gain = 0;
+        double feedVoltage = 0;
         // Counts every metal layer in order, including those without dumps, so the dump file names
         // stay in line with the geometry's numbering.
         int metalIndex = 0;
@@ -122,13 +122,13 @@ public static class SurfaceCurrents
 
             // The probe is read and transformed only once, at the frequency of the first layer
             // that has dumps.
-            if (gain == 0)
+            if (feedVoltage == 0)
             {
                 var v = PortResults.ReadProbe(Path.Combine(simDir, voltageProbe));
                 // The transform result is doubled to turn it into an amplitude.
-                gain = (PortResults.Dft(v.T, v.V, [frequency])[0] * 2).Magnitude;
+                feedVoltage = (PortResults.Dft(v.T, v.V, [frequency])[0] * 2).Magnitude;
                 // A zero amplitude would divide every current by zero.
-                if (gain <= 0) throw new InvalidDataException("no voltage at the feed at this frequency");
+                if (feedVoltage <= 0) throw new InvalidDataException("no voltage at the feed at this frequency");
             }
 
             int px = hi.X.Length, py = hi.Y.Length;
@@ -143,7 +143,7 @@ public static class SurfaceCurrents
                     var jy = lo.Ey[k] - hi.Ey[k];
                     // Magnitude of the in-plane current vector: with |jx| = 3 and |jy| = 4 before
                     // scaling, the result is 5.
-                    j[x, y] = Math.Sqrt(jx.Magnitude * jx.Magnitude + jy.Magnitude * jy.Magnitude) / gain;
+                    j[x, y] = Math.Sqrt(jx.Magnitude * jx.Magnitude + jy.Magnitude * jy.Magnitude) / feedVoltage;
                 }
 
             layers.Add(new CurrentLayer
