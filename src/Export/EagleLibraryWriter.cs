@@ -102,12 +102,12 @@ public static class EagleLibraryWriter
 
         // --- NAME / VALUE labels ---
         var ext = model.AllBounds() ?? new Bounds(0, 0, 0, 0);
-        var q = g.Local(new Point2(ext.MinX, ext.MaxY));
-        var s = g.Local(new Point2(ext.MinX, ext.MinY));
+        var tl = g.Local(new Point2(ext.MinX, ext.MaxY));
+        var bl = g.Local(new Point2(ext.MinX, ext.MinY));
         // NAME sits 0.5 mm above the top-left of the extent and VALUE 1.8 mm below the
         // bottom-left; Eagle keeps y upward, so no flip is needed here.
-        pkg.Add(new XElement("text", A("x", q.X), A("y", q.Y + 0.5), A("size", 1.27), new XAttribute("layer", 25), ">NAME"));
-        pkg.Add(new XElement("text", A("x", s.X), A("y", s.Y - 1.8), A("size", 1.27), new XAttribute("layer", 27), ">VALUE"));
+        pkg.Add(new XElement("text", A("x", tl.X), A("y", tl.Y + 0.5), A("size", 1.27), new XAttribute("layer", 25), ">NAME"));
+        pkg.Add(new XElement("text", A("x", bl.X), A("y", bl.Y - 1.8), A("size", 1.27), new XAttribute("layer", 27), ">VALUE"));
 
         // --- symbol: antenna glyph with a FEED pin, plus a GND pin when there are vias ---
         var sym = new XElement("symbol", new XAttribute("name", "ANTENNA"),

@@ -75,13 +75,13 @@ namespace AntennaCore.Geometry
             {
                 // InPlaneBottom is stored as a plain InPlane feed; it differs only in defaulting
                 // to the bottom metal layer when Layer is blank.
-                var line = f.Mode == FeedMode.InPlaneBottom ? FeedMode.InPlane : f.Mode;
+                var mode = f.Mode == FeedMode.InPlaneBottom ? FeedMode.InPlane : f.Mode;
                 var layer = !string.IsNullOrWhiteSpace(f.Layer) ? f.Layer
                     : f.Mode == FeedMode.InPlaneBottom ? bottomLayer : topLayer;
                 var pos = new Point2(Eval(f.Name + ".X", f.X), Eval(f.Name + ".Y", f.Y));
                 Point2 stop;
                 double z1, z2;
-                if (line == FeedMode.Vertical)
+                if (mode == FeedMode.Vertical)
                 {
                     stop = pos;
                     var bLayer = string.IsNullOrWhiteSpace(f.ToLayer) ? bottomLayer : f.ToLayer;
@@ -107,7 +107,7 @@ namespace AntennaCore.Geometry
                 model.Feeds.Add(new EvaluatedFeed
                 {
                     Name = f.Name,
-                    Mode = line,
+                    Mode = mode,
                     Start = pos,
                     Stop = stop,
                     Z1 = z1,

@@ -25,7 +25,7 @@ internal sealed class CopperItem
 	}
 
 	/// <summary>
-	/// Payload's net.
+	/// The net the copper belongs to.
 	/// </summary>
 	public string? Net { get; init; }
 
