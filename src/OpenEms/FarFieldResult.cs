@@ -65,7 +65,7 @@ public sealed class FarFieldResult
         if (plane == PatternPlane.XY)
         {
             int tHoriz = Nearest(ThetaDeg, 90);
-            for (int p = 0; p < PhiDeg.Length; p++) points.Add(((PhiDeg[p] % 360 + 360) % 360, tHoriz, p));
+            for (int p = 0; p < PhiDeg.Length; p++) points.Add((PhiDeg[p] < 0 ? PhiDeg[p] + 360 : PhiDeg[p], tHoriz, p));
         }
         else
         {

@@ -52,6 +52,14 @@ public class ResultsTests
 
         Assert.Equal([0.0, 90, 180, 180, 270, 360], cut.AngleDeg);
         Assert.Equal(field.GainTotalDbi(0, 2), cut.TotalDbi[0]);
+
+        // The 0..360 grid that nf2ff is asked for keeps each angle once and closes at 360.
+        var fullTurn = new FarFieldResult
+        {
+            FrequencyHz = 2e9, ThetaDeg = [90], PhiDeg = [0, 90, 180, 270, 360],
+            ETheta = field.ETheta, EPhi = field.EPhi, RadiatedPower = 0.5, Directivity = 1.6, AcceptedPower = 0.6
+        };
+        Assert.Equal([0.0, 90, 180, 270, 360], fullTurn.Cut(PatternPlane.XY).AngleDeg);
     }
 
     [Fact]
